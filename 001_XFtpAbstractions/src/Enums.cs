@@ -32,19 +32,6 @@ public enum DirectoryModel
     VirtualPrefix
 }
 
-// 목록 파서가 한 줄을 처리한 결과 [Initial]
-public enum ListingOutcomeKind
-{
-    Entry,
-    NotAnEntry,
-    /// <summary>
-    /// Different from Rejected: this outcome tells the caller to try another dialect's parser for
-    /// the line.
-    /// </summary>
-    NotThisDialect,
-    Rejected
-}
-
 // 수정 시각 해상도
 public enum TimestampPrecision
 {

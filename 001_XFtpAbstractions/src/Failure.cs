@@ -18,3 +18,18 @@ public sealed record Failure(FailureKind Kind, string Message, string? ServerRes
     public override string ToString() =>
         ServerResponse is null ? $"{Kind}: {Message}" : $"{Kind}: {Message} [{ServerResponse}]";
 }
+
+// 실패 분류 [Initial]
+public enum FailureKind
+{
+    NotFound,
+    AccessDenied,
+    AlreadyExists,
+    Unsupported,
+    Transient,
+    Security,
+    Protocol,
+    Local,
+    Rejected,
+    Cancelled
+}

@@ -96,6 +96,12 @@ public readonly partial struct RemotePath : IEquatable<RemotePath>
 	}
 
     /// <summary>
+    /// 원본 바이트 없이 외부 입력을 정규화.
+    /// </summary>
+    public static bool TryParse(string? text, out RemotePath path, [NotNullWhen(false)] out string? error)
+        => TryParse(text, default, out path, out error);
+
+    /// <summary>
     /// 문자열로부터 정규화된 경로를 만든다. 유효하지 않은 입력이면 예외를 던진다.
     /// </summary>
     public static RemotePath Parse(string? text)
@@ -132,6 +138,10 @@ public readonly partial struct RemotePath : IEquatable<RemotePath>
         return true;
     }
 
+    // 원본 바이트 없이 이름을 붙인 경로.
+    public bool TryCombine(string? name, out RemotePath child, [NotNullWhen(false)] out string? error)
+        => TryCombine(name, default, out child, out error);
+
 	// 이 경로가 주어진 조상 아래에 있는지
 	public bool IsUnder(RemotePath root)
     {
@@ -148,6 +158,33 @@ public readonly partial struct RemotePath : IEquatable<RemotePath>
 
     // 앞에서부터 구성 요소를 차례로 낸다. 루트는 구성 요소가 없다.
     public SegmentEnumerator Segments => new(Value);
+    /// <summary>
+    /// 구분자 연속을 합치고 끝의 '/' 를 떼며 '.' 과 '..' 을 푼다. '/' 로 시작하지 않으면 루트에서 읽는다.
+    /// 실패하면 failure 에 사유가 담기고 반환값은 쓰지 않는다.
+    /// </summary>
+    static string Normalize(string text, out string? failure)
+    {
+        failure = null;
+        if (IsAlreadyNormal(text)) return text;
+        var segments = new List<string>();
+        foreach (var segment in text.Split('/', StringSplitOptions.RemoveEmptyEntries))
+        {
+            if (segment == ".") continue;
+            if (segment != "..")
+            {
+                segments.Add(segment);
+                continue;
+            }
+            if (segments.Count == 0)
+            {
+                failure = "루트 위로 올라가는 경로: " + text;
+                return string.Empty;
+            }
+            segments.RemoveAt(segments.Count - 1);
+        }
+        return "/" + string.Join('/', segments);
+    }
+
 	[HotPath]
     static bool IsAlreadyNormal(string text)
     {

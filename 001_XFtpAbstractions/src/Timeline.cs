@@ -11,6 +11,10 @@ public interface ITimeline
     /// </summary>
     void CountRoundTrip(int count = 1);
 
+    /// <summary>
+    /// roundTrips is counted together with the mark. It defaults to 0 for marks that make no
+    /// network exchange.
+    /// </summary>
     void Mark(string label, int roundTrips = 0);
 }
 
