@@ -60,7 +60,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
     }
 
     /// <summary>처음 목록을 세션이 결정했을 때, 그에 맞춰 광고를 좁힌다(§4.8) — 한 번만.</summary>
-    private void NarrowCapabilities(string dialect)
+    private void NarrowCapabilities(string? dialect)
     {
         if (_dialectNarrowed)
             return;
@@ -99,7 +99,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         // An empty result with unparsed lines is a failure, not an empty folder. A folder that is
         // really empty gives zero entries and no unparsed lines, and that still succeeds.
         if (report.Entries.Count == 0 && report.HasUnparsedLines)
-            return Result<IReadOnlyList<RemoteEntry>>.Fail(new Failure(FailureKind.InvalidData,
+            return Result<IReadOnlyList<RemoteEntry>>.Fail(new Failure(FailureKind.Protocol,
                 $"목록 {report.Unparsed.Count}줄을 어떤 방언으로도 해석하지 못했다 — 빈 폴더가 아니다",
                 report.Unparsed[0].ServerResponse));
 
@@ -123,9 +123,9 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
             var byMlst = await StatByMlstAsync(path, ct).ConfigureAwait(false);
             if (byMlst.IsFailure)
             {
-                // Only Missing is final here. Any other MLST failure falls through to listing the
+                // Only NotFound is final here. Any other MLST failure falls through to listing the
                 // parent.
-                if (byMlst.Failure.Kind == FailureKind.Missing)
+                if (byMlst.Failure.Kind == FailureKind.NotFound)
                     return byMlst;
             }
             else
@@ -133,7 +133,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         }
 
         // The fallback finds the entry by listing its parent and comparing paths exactly. If no
-        // listed entry matches, the result is Missing.
+        // listed entry matches, the result is NotFound.
         var listed = await ListAsync(path.Parent, ct).ConfigureAwait(false);
         if (listed.IsFailure)
             return listed.ToFailure<RemoteEntry>();
@@ -141,7 +141,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         foreach (var e in listed.Value)
             if (e.Path == path)
                 return Result<RemoteEntry>.Ok(e);
-        return Result<RemoteEntry>.Fail(FailureKind.Missing, $"없다: {path}");
+        return Result<RemoteEntry>.Fail(FailureKind.NotFound, $"없다: {path}");
     }
 
     private async ValueTask<Result<RemoteEntry>> StatByMlstAsync(RemotePath path, CancellationToken ct)
@@ -150,10 +150,10 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         var reply = await _control.SendPathAsync("MLST", path, ct).ConfigureAwait(false);
         if (reply.IsFailure)
             return reply.ToFailure<RemoteEntry>();
-        // A 550 maps to Missing. Every other negative reply maps to UnsupportedCapability, and
+        // A 550 maps to NotFound. Every other negative reply maps to Unsupported, and
         // that is what lets StatAsync fall back.
         if (!reply.Value.IsPositive)
-            return Result<RemoteEntry>.Fail(new Failure(reply.Value.Code == 550 ? FailureKind.Missing : FailureKind.UnsupportedCapability,
+            return Result<RemoteEntry>.Fail(new Failure(reply.Value.Code == 550 ? FailureKind.NotFound : FailureKind.Unsupported,
                 $"MLST 가 거절됐다 ({reply.Value.Code})", reply.Value.Text));
 
         // MLST는 2xx가 멀티라인이다: 첫 줄은 "250-Listing <경로>", 마지막 줄이 "250 End".
@@ -168,10 +168,10 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
             // The leading space that MLST puts before the fact line is trimmed before parsing.
             var text = _control.Encoding.GetString(raw.Span).TrimStart();
             var outcome = parser.Parse(new ListingLine(raw, text), ctx);
-            if (outcome.Kind == ListingOutcomeKind.Parsed)
+            if (outcome.Kind == ListingOutcomeKind.Entry)
                 return Result<RemoteEntry>.Ok(outcome.EntryOrNull!);
         }
-        return Result<RemoteEntry>.Fail(FailureKind.InvalidData, "MLST 응답에서 항목 줄을 찾지 못했다", reply.Value.Text);
+        return Result<RemoteEntry>.Fail(FailureKind.Protocol, "MLST 응답에서 항목 줄을 찾지 못했다", reply.Value.Text);
     }
 
     /// <summary>
@@ -199,7 +199,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         {
             await channel.Value.DisposeAsync().ConfigureAwait(false);
             return Result<byte[]>.Fail(new Failure(
-                reply.Value.Code == 550 ? FailureKind.Missing : FailureKind.InvalidData,
+                reply.Value.Code == 550 ? FailureKind.NotFound : FailureKind.Protocol,
                 $"{verb} 가 거절됐다 ({reply.Value.Code})", reply.Value.Text));
         }
 
@@ -218,7 +218,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
-            return Result<byte[]>.Fail(FailureKind.Transport, $"{verb} 데이터를 읽지 못했다: {e.Message}");
+            return Result<byte[]>.Fail(FailureKind.Transient, $"{verb} 데이터를 읽지 못했다: {e.Message}");
         }
 
         var bytes = buffer.ToArray();
@@ -353,12 +353,12 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
             : Result.Fail(FtpReplyClassification.Classify(rnto.Value, $"RNTO {to}"));
     }
 
-    public async ValueTask<Result<string>> ChecksumAsync(RemotePath path, ChecksumAlgorithms algorithm, CancellationToken ct)
+    public async ValueTask<Result<string?>> ChecksumAsync(RemotePath path, ChecksumAlgorithms algorithm, CancellationToken ct)
     {
         // This is a bitwise test, so a combination of flags can pass it. The switch below then
         // rejects anything that is not exactly one algorithm.
         if ((Capabilities.ServerChecksums & algorithm) == 0)
-            return Result<string>.Fail(FailureKind.UnsupportedCapability, Capabilities.Explain(nameof(Capabilities.ServerChecksums)));
+            return Result<string?>.Fail(FailureKind.Unsupported, Capabilities.Explain(nameof(Capabilities.ServerChecksums)));
 
         using var _ = await LockWireAsync(ct).ConfigureAwait(false);
 
@@ -371,26 +371,26 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
             _ => string.Empty,
         };
         if (verb.Length == 0)
-            return Result<string>.Fail(FailureKind.UnsupportedCapability, $"체크섬 알고리즘을 하나만 지정해야 한다: {algorithm}");
+            return Result<string?>.Fail(FailureKind.Unsupported, $"체크섬 알고리즘을 하나만 지정해야 한다: {algorithm}");
 
         var reply = await _control.SendPathAsync(verb, path, ct).ConfigureAwait(false);
         if (reply.IsFailure)
-            return reply.ToFailure<string>();
+            return reply.ToFailure<string?>();
         if (!reply.Value.IsPositive)
-            return Result<string>.Fail(FtpReplyClassification.Classify(reply.Value, $"{verb} {path}"));
+            return Result<string?>.Fail(FtpReplyClassification.Classify(reply.Value, $"{verb} {path}"));
 
         // The checksum is taken from the argument of the last reply line. An empty value is
         // treated as invalid data, not as success.
         var value = reply.Value.LastLineArgument(_control.Encoding).Trim();
         return value.Length == 0
-            ? Result<string>.Fail(FailureKind.InvalidData, $"{verb} 응답에 값이 없다", reply.Value.Text)
-            : Result<string>.Ok(value);
+            ? Result<string?>.Fail(FailureKind.Protocol, $"{verb} 응답에 값이 없다", reply.Value.Text)
+            : Result<string?>.Ok(value);
     }
 
     public async ValueTask<Result> SetTimestampAsync(RemotePath path, DateTimeOffset utc, CancellationToken ct)
     {
         if (!Capabilities.CanSetTimestamp)
-            return Result.Fail(FailureKind.UnsupportedCapability, Capabilities.Explain(nameof(Capabilities.CanSetTimestamp)));
+            return Result.Fail(FailureKind.Unsupported, Capabilities.Explain(nameof(Capabilities.CanSetTimestamp)));
 
         using var _ = await LockWireAsync(ct).ConfigureAwait(false);
 
@@ -426,7 +426,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
     public async ValueTask<Result> SetPermissionsAsync(RemotePath path, UnixFileMode mode, CancellationToken ct)
     {
         if (!Capabilities.Permissions)
-            return Result.Fail(FailureKind.UnsupportedCapability, Capabilities.Explain(nameof(Capabilities.Permissions)));
+            return Result.Fail(FailureKind.Unsupported, Capabilities.Explain(nameof(Capabilities.Permissions)));
 
         using var _ = await LockWireAsync(ct).ConfigureAwait(false);
         var octal = ToOctal(mode);
@@ -460,20 +460,20 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
     public async ValueTask<Result<TransferStream>> OpenReadAsync(RemotePath path, long offset, CancellationToken ct)
     {
         if (offset < 0)
-            return Result<TransferStream>.Fail(FailureKind.InvalidData, $"오프셋이 음수다: {offset}");
+            return Result<TransferStream>.Fail(FailureKind.Protocol, $"오프셋이 음수다: {offset}");
         // An offset of 0 never needs resume support, so plain downloads work without it.
         if (offset > 0 && Capabilities.Resume == ResumeSupport.None)
-            return Result<TransferStream>.Fail(FailureKind.UnsupportedCapability, Capabilities.Explain(nameof(Capabilities.Resume)));
+            return Result<TransferStream>.Fail(FailureKind.Unsupported, Capabilities.Explain(nameof(Capabilities.Resume)));
 
         return await StartTransferAsync("RETR", path, offset, ct).ConfigureAwait(false);
     }
 
     public async ValueTask<Result<TransferStream>> OpenWriteAsync(RemotePath path, long offset, WriteMode mode, CancellationToken ct)
     {
-        if (mode == WriteMode.ResumePartial && Capabilities.Resume == ResumeSupport.None)
-            return Result<TransferStream>.Fail(FailureKind.UnsupportedCapability, Capabilities.Explain(nameof(Capabilities.Resume)));
+        if (mode == WriteMode.Resume && Capabilities.Resume == ResumeSupport.None)
+            return Result<TransferStream>.Fail(FailureKind.Unsupported, Capabilities.Explain(nameof(Capabilities.Resume)));
 
-        if (mode == WriteMode.CreateNew)
+        if (mode == WriteMode.FailIfExists)
         {
             // 덮어쓰지 않는 것도 계약이다 — 덮어쓰기는 의도가 아니라 손실이다(§6.6).
             var existing = await StatAsync(path, ct).ConfigureAwait(false);
@@ -482,7 +482,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         }
 
         // The offset is only honoured for ResumePartial. Every other mode starts the write at 0.
-        return await StartTransferAsync("STOR", path, mode == WriteMode.ResumePartial ? offset : 0, ct).ConfigureAwait(false);
+        return await StartTransferAsync("STOR", path, mode == WriteMode.Resume ? offset : 0, ct).ConfigureAwait(false);
     }
 
     /// <summary>TYPE I → (필요하면) REST → 데이터 연결 → 명령(§5.4.3·5.4.4). 전송 시작은 이 단계들이다.</summary>
@@ -507,7 +507,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
 
                 // 350 = 재시작 위치를 받아들임. 그 밖의 응답이면 이어받기를 하지 않는다.
                 if (rest.Value.Code != 350)
-                    return Result<TransferStream>.Fail(new Failure(FailureKind.UnsupportedCapability,
+                    return Result<TransferStream>.Fail(new Failure(FailureKind.Unsupported,
                         $"서버가 REST {offset} 을 받아들이지 않았다 ({rest.Value.Code}) — 이어받기를 하지 않는다",
                         rest.Value.Text));
             }

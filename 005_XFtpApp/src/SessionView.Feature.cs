@@ -130,14 +130,14 @@ public sealed partial class SessionView : UserControl
         // can be combined with it.
         if (!RemotePath.TryParse(Shell.RemotePathText, out var parent, out var complaint))
         {
-            Shell.Log.Warn(new Failure(FailureKind.InvalidInput, "현재 원격 경로를 알 수 없다: " + complaint));
+            Shell.Log.Warn(new Failure(FailureKind.Rejected, "현재 원격 경로를 알 수 없다: " + complaint));
             return;
         }
         // TryCombine rejects names that cannot form a child path, and its complaint is logged
         // instead of creating anything.
         if (!parent.TryCombine(name, out var target, out complaint))
         {
-            Shell.Log.Warn(new Failure(FailureKind.InvalidInput, $"'{name}' 을 폴더 이름으로 쓸 수 없다: " + complaint));
+            Shell.Log.Warn(new Failure(FailureKind.Rejected, $"'{name}' 을 폴더 이름으로 쓸 수 없다: " + complaint));
             return;
         }
 
@@ -302,7 +302,7 @@ public sealed partial class SessionView : UserControl
         var parent = path.Parent!.Value;
         if (!parent.TryCombine(name, out var target, out var complaint))
         {
-            Shell.Log.Warn(new Failure(FailureKind.InvalidInput, $"'{name}' 을 이름으로 쓸 수 없다: " + complaint));
+            Shell.Log.Warn(new Failure(FailureKind.Rejected, $"'{name}' 을 이름으로 쓸 수 없다: " + complaint));
             return;
         }
 
@@ -343,7 +343,7 @@ public sealed partial class SessionView : UserControl
         }
         if (!RemotePath.TryParse(Shell.RemotePathText, out var from, out var complaint))
         {
-            Shell.Log.Warn(new Failure(FailureKind.InvalidInput, "검색 시작 경로를 알 수 없다: " + complaint));
+            Shell.Log.Warn(new Failure(FailureKind.Rejected, "검색 시작 경로를 알 수 없다: " + complaint));
             return;
         }
         await Shell.Actions.SearchAsync(Shell.Pool!, from, filter.Value, limit: 2000, _lifetime.Token);

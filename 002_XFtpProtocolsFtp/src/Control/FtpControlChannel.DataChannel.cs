@@ -23,7 +23,7 @@ partial class FtpControlChannel
         // address from the server is never dialled.
         return FtpReplyParsing.TryParsePassiveAddress(pasv.Value.Text, out _, out var passivePort, out var reason)
             ? Result<(string, int)>.Ok((Host, passivePort))
-            : Result<(string, int)>.Fail(FailureKind.OutOfContract, $"PASV 응답을 읽지 못했다: {reason}", pasv.Value.Text);
+            : Result<(string, int)>.Fail(FailureKind.Protocol, $"PASV 응답을 읽지 못했다: {reason}", pasv.Value.Text);
     }
 
     /// <summary>수동 모드로 데이터 채널 하나를 연다 — PROT P 합의 여부를 전송 계층에 넘긴다.</summary>

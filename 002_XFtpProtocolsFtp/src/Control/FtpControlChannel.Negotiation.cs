@@ -13,7 +13,7 @@ partial class FtpControlChannel
         var replied = await SendAsync("AUTH TLS", ct).ConfigureAwait(false);
         if (replied.IsFailure) return Result.Fail(replied.Failure);
         if (!replied.Value.IsPositive)
-            return Result.Fail(new Failure(FailureKind.AuthenticationRejected, "서버가 AUTH TLS 를 거절했다 — 평문으로 내려가지 않는다", replied.Value.Text));
+            return Result.Fail(new Failure(FailureKind.Rejected, "서버가 AUTH TLS 를 거절했다 — 평문으로 내려가지 않는다", replied.Value.Text));
         // UpgradeToTlsAsync runs only after a positive AUTH reply, so the handshake starts on a
         // connection the server has switched.
         var upgraded = await _transport.UpgradeToTlsAsync(ct).ConfigureAwait(false);
@@ -32,7 +32,7 @@ partial class FtpControlChannel
         await SendAsync("PBSZ 0", ct).ConfigureAwait(false);
         // A PROT P refusal is turned into a failure so data is never sent unprotected.
         var reply = await SendExpectingSuccessAsync("PROT P", ct).ConfigureAwait(false);
-        if (reply.IsFailure) return Result.Fail(new Failure(FailureKind.AuthenticationRejected, "서버가 PROT P 를 거절했다 — 데이터 연결을 평문으로 보내지 않는다", reply.Failure.ServerResponse));
+        if (reply.IsFailure) return Result.Fail(new Failure(FailureKind.Rejected, "서버가 PROT P 를 거절했다 — 데이터 연결을 평문으로 보내지 않는다", reply.Failure.ServerResponse));
         // Set only after PROT P succeeds; OpenDataChannelAsync passes this flag to the transport.
         DataChannelProtected = true;
         return Result.Ok();
@@ -57,7 +57,7 @@ partial class FtpControlChannel
         if (step.Value.Code == 332)
         {
             if (account is null)
-                return Result.Fail(new Failure(FailureKind.AuthenticationRejected,
+                return Result.Fail(new Failure(FailureKind.Rejected,
                     "서버가 계정(ACCT)을 요구하는데 설정되어 있지 않다", step.Value.Text));
             step = await SendAsync("ACCT " + account, ct).ConfigureAwait(false);
             if (step.IsFailure) return Result.Fail(step.Failure);
@@ -68,7 +68,7 @@ partial class FtpControlChannel
         // fails.
         return step.Value.Code == 230
             ? Result.Ok()
-            : Result.Fail(new Failure(step.Value.Code is 421 or 530 ? FailureKind.AuthenticationRejected : FailureKind.OutOfContract,
+            : Result.Fail(new Failure(step.Value.Code is 421 or 530 ? FailureKind.Rejected : FailureKind.Protocol,
                 $"로그인이 끝나지 않았다 ({step.Value.Code})", step.Value.Text));
     }
 

@@ -14,10 +14,10 @@ partial class FtpControlChannel
         // through.
         var body = pwd.Value.Decode(Encoding);
         if (!FtpReplyParsing.TryParseQuotedPath(body, out var value, out var reason))
-            return Result<RemotePath>.Fail(FailureKind.OutOfContract, $"PWD 응답을 읽지 못했다: {reason}", body);
+            return Result<RemotePath>.Fail(FailureKind.Protocol, $"PWD 응답을 읽지 못했다: {reason}", body);
         // The path is built from text only; no raw bytes are kept.
         return RemotePath.TryParse(value, default, out var path, out var why)
             ? Result<RemotePath>.Ok(path)
-            : Result<RemotePath>.Fail(FailureKind.OutOfContract, $"PWD 가 준 경로를 쓸 수 없다: {why}", body);
+            : Result<RemotePath>.Fail(FailureKind.Protocol, $"PWD 가 준 경로를 쓸 수 없다: {why}", body);
     }
 }

@@ -66,7 +66,7 @@ public sealed partial class FtpControlChannel : IAsyncDisposable
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return Result.Fail(FailureKind.Transport, $"{label} 를 보내지 못했다: {ex.Message}");
+            return Result.Fail(FailureKind.Transient, $"{label} 를 보내지 못했다: {ex.Message}");
         }
     }
 
@@ -109,7 +109,7 @@ public sealed partial class FtpControlChannel : IAsyncDisposable
         {
             await channel.DisposeAsync().ConfigureAwait(false);
             return Result<FtpControlChannel>.Fail(
-                greeting.Value.Code == 421 ? FailureKind.Transport : FailureKind.OutOfContract,
+                greeting.Value.Code == 421 ? FailureKind.Transient : FailureKind.Protocol,
                 "서버가 인사말(220)을 보내지 않았다", greeting.Value.Text);
         }
         return Result<FtpControlChannel>.Ok(channel);
@@ -150,7 +150,7 @@ public sealed partial class FtpControlChannel : IAsyncDisposable
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return Result<FtpReply>.Fail(FailureKind.Transport, $"응답을 읽지 못했다: {ex.Message}");
+            return Result<FtpReply>.Fail(FailureKind.Transient, $"응답을 읽지 못했다: {ex.Message}");
         }
     }
 
@@ -169,7 +169,7 @@ public sealed partial class FtpControlChannel : IAsyncDisposable
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return Result.Fail(FailureKind.Transport, $"{SafeLabel(command)} 를 보내지 못했다: {ex.Message}");
+            return Result.Fail(FailureKind.Transient, $"{SafeLabel(command)} 를 보내지 못했다: {ex.Message}");
         }
     }
 

@@ -5,7 +5,7 @@ namespace XFtp.Protocols.Ftp.Control;
 /// 응답 코드 → Failure. 이걸 한곳에 모아 두지 않으면 명령마다 분류가 달라진다.
 ///
 /// - 550 은 "파일 없음"만이 아니다. 550 permission denied, 550 directory not empty 도 있다.
-///   본문에 missing 이 보일 때만 NotFound로 두고, 나머지는 InvalidOperation으로 둔다.
+///   본문에 missing 이 보일 때만 NotFound로 두고, 나머지는 AccessDenied로 둔다.
 /// - 4xx 는 전부 Transient: 연결이 살아 있어도 명령이 실패할 수 있다.
 public static class FtpReplyClassification
 {
@@ -14,7 +14,7 @@ public static class FtpReplyClassification
 
     /// <summary>
     /// Specific codes are checked before the range fallback; any code not listed that is not 4xx,
-    /// including 1xx–3xx, becomes ProtocolViolation.
+    /// including 1xx–3xx, becomes Protocol.
     /// </summary>
     public static FailureKind KindOf(FtpReply reply)
     {
@@ -30,23 +30,23 @@ public static class FtpReplyClassification
 
             case 530:
             case 532:
-                return FailureKind.ConfigurationRejected;
+                return FailureKind.Rejected;
 
             // 550 is NotFound only when the text matches a missing-file phrase, otherwise
-            // InvalidOperation.
+            // AccessDenied.
             case 550:
-                return LooksMissing(reply.Text) ? FailureKind.NotFound : FailureKind.InvalidOperation;
+                return LooksMissing(reply.Text) ? FailureKind.NotFound : FailureKind.AccessDenied;
 
             case 552:
             case 553:
-                return FailureKind.InvalidOperation;
+                return FailureKind.AccessDenied;
 
             case 502:
             case 504:
                 return FailureKind.Unsupported;
 
             default:
-                return reply.IsTransient ? FailureKind.Transient : FailureKind.ProtocolViolation;
+                return reply.IsTransient ? FailureKind.Transient : FailureKind.Protocol;
         }
     }
 

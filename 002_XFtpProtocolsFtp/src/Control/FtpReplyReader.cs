@@ -150,7 +150,7 @@ public sealed class FtpReplyReader
                 // Checked before growing, so the pooled array never needs to exceed about 64 KiB.
                 if (length >= MaxLineBytes)
                 {
-                    return Result<byte[]>.Fail(FailureKind.ProtocolViolation, $"한 줄이 {MaxLineBytes}바이트를 넘었다", null);
+                    return Result<byte[]>.Fail(FailureKind.Protocol, $"한 줄이 {MaxLineBytes}바이트를 넘었다", null);
                 }
                 if (length >= rented.Length)
                 {
@@ -174,5 +174,5 @@ public sealed class FtpReplyReader
     /// Code 0 is only used to build text for the failure detail.
     /// </summary>
     private static Result<FtpReply> Fail(string message, List<ReadOnlyMemory<byte>> lines) =>
-        Result<FtpReply>.Fail(FailureKind.ProtocolViolation, message, lines.Count == 0 ? null : new FtpReply(0, lines).Text);
+        Result<FtpReply>.Fail(FailureKind.Protocol, message, lines.Count == 0 ? null : new FtpReply(0, lines).Text);
 }

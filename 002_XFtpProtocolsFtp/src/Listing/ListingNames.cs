@@ -18,7 +18,7 @@ internal static class ListingNames
         var raw = ExtractRawName(line, nameCharIndex, name, context.Encoding);
         var fullPath = raw.IsEmpty ? ReadOnlyMemory<byte>.Empty : ComposeFullPath(context.Directory, raw.Span, context.Encoding);
         if (!context.Directory.TryCombine(name, fullPath, out var combined, out var why))
-            return Result<RemotePath>.Fail(FailureKind.UnrepresentablePath, why!, line.Decoded);
+            return Result<RemotePath>.Fail(FailureKind.Protocol, why!, line.Decoded);
 
         return Result<RemotePath>.Ok(combined!);
     }

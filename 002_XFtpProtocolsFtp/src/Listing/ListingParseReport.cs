@@ -4,7 +4,7 @@ namespace XFtp.Protocols.Ftp.Listing;
 
 /// <summary>여러 줄을 파싱한 결과. 읽지 못한 줄을 숨기지 않는다.</summary>
 public sealed record ListingParseReport(
-    string Dialect,
+    string? Dialect,
     IReadOnlyList<RemoteEntry> Entries,
     IReadOnlyList<Failure> Unparsed,
     int NonEntryLines)

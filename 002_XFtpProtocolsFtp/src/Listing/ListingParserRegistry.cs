@@ -8,7 +8,7 @@ namespace XFtp.Protocols.Ftp.Listing;
 ///
 /// <para>
 /// 손대는 점은 두 가지다. 첫째, 처음으로 줄을 맡은 해석기의 방언 이름을
-/// <see cref="ListingParseReport.DetectedDialect"/> 에 올린다. MLSD 가 한 줄도 못 풀고
+/// <see cref="ListingParseReport.Dialect"/> 에 올린다. MLSD 가 한 줄도 못 풀고
 /// UNIX 가 풀었다면 표시는 <c>unix</c> 다.
 /// </para>
 /// <para>
@@ -66,31 +66,31 @@ public sealed class ListingParserRegistry
                 case ListingOutcomeKind.Entry:
                     entries.Add(outcome.EntryOrNull!);
                     break;
-                case ListingOutcomeKind.Chatter:
+                case ListingOutcomeKind.NotAnEntry:
                     chatter += 1;
                     break;
                 // A line no parser claimed and a line its own dialect rejected both land in
                 // failures, so no ordinary line is dropped without a trace.
                 case ListingOutcomeKind.NotThisDialect:
                 case ListingOutcomeKind.Rejected:
-                    failures.Add(outcome.Failure ?? new Failure(FailureKind.ListingFormat,
+                    failures.Add(outcome.Failure ?? new Failure(FailureKind.Protocol,
                         "해석할 방언이 없다", line.Decoded));
                     break;
                 default:
                     // 모르는 결과를 Entry 로 착각하지 않는다.
-                    failures.Add(new Failure(FailureKind.ListingFormat,
+                    failures.Add(new Failure(FailureKind.Protocol,
                         $"목록 해석 결과 '{outcome.Kind}' 를 다루는 코드가 없다", line.Decoded));
                     break;
             }
         }
 
-        // DetectedDialect is null when no line was ever claimed, including an empty listing or one
+        // Dialect is null when no line was ever claimed, including an empty listing or one
         // made only of chatter.
         return new ListingParseReport(
-            DetectedDialect: locked?.Dialect,
+            Dialect: locked?.Dialect,
             Entries: entries,
-            Failures: failures,
-            ChatterCount: chatter);
+            Unparsed: failures,
+            NonEntryLines: chatter);
     }
 
     private ListingOutcome Resolve(in ListingLine line, ListingContext context, ref IListingParser? locked)
@@ -127,6 +127,6 @@ public sealed class ListingParserRegistry
         }
 
         return ListingOutcome.NotThisDialect(lastRejection ?? new Failure(
-            FailureKind.ListingFormat, "해석할 방언이 없다", line.Decoded));
+            FailureKind.Protocol, "해석할 방언이 없다", line.Decoded));
     }
 }

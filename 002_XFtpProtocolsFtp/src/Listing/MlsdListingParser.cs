@@ -124,7 +124,7 @@ public sealed class MlsdListingParser : IListingParser
         if (value.StartsWith("OS.unix=slink", StringComparison.OrdinalIgnoreCase))
         {
             if (colon > 0) linkTarget = value[(colon + 1)..].ToString();
-            return (EntryKind.Link, false);
+            return (EntryKind.Symlink, false);
         }
 
         return (EntryKind.Unknown, false);
@@ -161,7 +161,7 @@ public sealed class MlsdListingParser : IListingParser
 
         // A leap second of 60 is clamped to 59, because DateTimeOffset cannot hold second 60.
         stamp = new DateTimeOffset(year, month, day, hour, minute, Math.Min(second, 59), TimeSpan.Zero);
-        precision = TimestampPrecision.Seconds;
+        precision = TimestampPrecision.Second;
 
         // Length must exceed 15 so at least one digit follows the '.'; the fraction is parsed with
         // its dot, e.g. ".250" adds 0.25 s.
@@ -170,7 +170,7 @@ public sealed class MlsdListingParser : IListingParser
             if (double.TryParse(value[14..], NumberStyles.Float, CultureInfo.InvariantCulture, out double fraction))
             {
                 stamp = stamp.AddSeconds(fraction);
-                precision = TimestampPrecision.Milliseconds;
+                precision = TimestampPrecision.SubSecond;
             }
         }
 
@@ -209,5 +209,5 @@ public sealed class MlsdListingParser : IListingParser
     }
 
     private static ListingOutcome Fail(string raw, string why) => ListingOutcome.NotThisDialect(
-        new Failure(FailureKind.ListingFormat, $"mlsd 목록 줄이 아니다: {why}", raw));
+        new Failure(FailureKind.Protocol, $"mlsd 목록 줄이 아니다: {why}", raw));
 }

@@ -59,7 +59,7 @@ public sealed class UnixListingParser : IListingParser
 
         string rawName = text[nameStart..];
         string? linkTarget = null;
-        if (kind == EntryKind.Link)
+        if (kind == EntryKind.Symlink)
         {
             // Only the first " -> " splits name from target; a link whose name itself holds " -> "
             // is cut at the wrong place.
@@ -80,7 +80,7 @@ public sealed class UnixListingParser : IListingParser
             Kind = kind,
             Size = kind == EntryKind.File ? size : null,
             ModifiedUtc = modified,
-            ModifiedPrecision = TimestampPrecision.Minutes,
+            ModifiedPrecision = TimestampPrecision.Minute,
             ModifiedTimeZoneKnown = false,
             LinkTarget = linkTarget,
             Permissions = ParsePermissions(text),
@@ -93,7 +93,7 @@ public sealed class UnixListingParser : IListingParser
     {
         '-' => EntryKind.File,
         'd' => EntryKind.Directory,
-        'l' => EntryKind.Link,
+        'l' => EntryKind.Symlink,
         // 장치·fifo·소켓은 파일도 디렉터리도 아니다. 다룰 줄을 만들지 않는다.
         'b' or 'c' or 'p' or 's' => EntryKind.Unknown,
         _ => EntryKind.Unknown,
@@ -252,7 +252,7 @@ public sealed class UnixListingParser : IListingParser
     }
 
     private static ListingOutcome Fail(string raw, string why) => ListingOutcome.NotThisDialect(
-        new Failure(FailureKind.ListingFormat, $"unix 목록 줄이 아니다: {why}", raw));
+        new Failure(FailureKind.Protocol, $"unix 목록 줄이 아니다: {why}", raw));
 
     /// <summary>
     /// <c>total 12</c> 같은 머리말. 숫자뿐이어야 한다.

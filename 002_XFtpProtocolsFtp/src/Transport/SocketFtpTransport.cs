@@ -59,7 +59,7 @@ public sealed class SocketFtpTransport : IFtpTransport
         catch (Exception e)
         {
             tcp.Dispose();
-            return Result<IFtpTransport>.Fail(FailureKind.ConnectionLost,
+            return Result<IFtpTransport>.Fail(FailureKind.Transient,
                 $"{endpoint.Host}:{endpoint.Port} 에 접속하지 못했다: {e.Message}");
         }
 
@@ -111,7 +111,7 @@ public sealed class SocketFtpTransport : IFtpTransport
         catch (Exception e)
         {
             data.Dispose();
-            return Result<IFtpDataChannel>.Fail(FailureKind.ConnectionLost,
+            return Result<IFtpDataChannel>.Fail(FailureKind.Transient,
                 $"데이터 연결 {host}:{port} 를 열지 못했다: {e.Message}");
         }
 
@@ -221,12 +221,12 @@ public sealed class SocketFtpTransport : IFtpTransport
         var verdict = await _options.Trust.EvaluateAsync(identity, ct).ConfigureAwait(false);
         return verdict switch
         {
-            TrustVerdict.Accept => Result.Ok(),
-            TrustVerdict.MismatchRejected =>
+            TrustVerdict.Trusted => Result.Ok(),
+            TrustVerdict.Changed =>
                 Result.Fail(FailureKind.Security, "서버 인증서가 전에 본 것과 다르다 — 중간자 공격과 구별할 수 없어 멈춘다. 지문 " + identity.Sha256Fingerprint),
-            TrustVerdict.UntrustedRejected =>
+            TrustVerdict.Unknown =>
                 Result.Fail(FailureKind.Security, "처음 보는 서버 인증서다 — 사용자가 승인해야 한다. 지문 " + identity.Sha256Fingerprint),
-            TrustVerdict.ExplicitReject =>
+            TrustVerdict.Rejected =>
                 Result.Fail(FailureKind.Security, "서버 인증서를 거절했다. 지문 " + identity.Sha256Fingerprint),
             _ => Result.Fail(FailureKind.Security, $"신뢰 판단 '{verdict}' 를 다루는 코드가 없다 — 안전한 쪽으로 거절한다"),
         };

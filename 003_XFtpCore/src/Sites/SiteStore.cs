@@ -50,12 +50,12 @@ public sealed class SiteStore
         {
             // 손상된 파일을 빈 목록으로 돌려주면 다음 저장이 사용자의 사이트 목록을 지운다. 그래서 실패로 돌려준다.
             return Result<IReadOnlyList<SiteProfile>>.Fail(
-                FailureKind.InvalidArgument, $"사이트 파일을 읽을 수 없다(형식 오류): {ex.Message}");
+                FailureKind.Local, $"사이트 파일을 읽을 수 없다(형식 오류): {ex.Message}");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return Result<IReadOnlyList<SiteProfile>>.Fail(
-                FailureKind.InvalidArgument, $"사이트 파일을 읽지 못했다: {ex.Message}");
+                FailureKind.Local, $"사이트 파일을 읽지 못했다: {ex.Message}");
         }
     }
 
@@ -86,7 +86,7 @@ public sealed class SiteStore
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return Result.Fail(
-                FailureKind.InvalidArgument, $"사이트 파일을 쓰지 못했다: {ex.Message}");
+                FailureKind.Local, $"사이트 파일을 쓰지 못했다: {ex.Message}");
         }
     }
 }

@@ -143,7 +143,7 @@ public sealed class FileTransferEngine
         catch (Exception ex)
         {
             await source.DisposeAsync().ConfigureAwait(false);
-            return Fail(FailureKind.Other, $"부분 파일에 쓰지 못했다: {ex.Message}");
+            return Fail(FailureKind.Local, $"부분 파일에 쓰지 못했다: {ex.Message}");
         }
 
         await source.DisposeAsync().ConfigureAwait(false);
@@ -152,7 +152,7 @@ public sealed class FileTransferEngine
         // stream; a stream that reports nothing counts as unverified rather than successful.
         if (source.Completion is not Result done)
         {
-            return Fail(FailureKind.VerificationFailed, "백엔드가 전송 완료를 알려 주지 않았다");
+            return Fail(FailureKind.Protocol, "백엔드가 전송 완료를 알려 주지 않았다");
         }
 
         if (done.IsFailure)
@@ -176,7 +176,7 @@ public sealed class FileTransferEngine
         }
         catch (Exception ex)
         {
-            return Fail(FailureKind.Other, $"부분 파일을 목적지 이름으로 바꾸지 못했다: {ex.Message}");
+            return Fail(FailureKind.Local, $"부분 파일을 목적지 이름으로 바꾸지 못했다: {ex.Message}");
         }
 
         string timestamp = string.Empty;
@@ -243,7 +243,7 @@ public sealed class FileTransferEngine
         }
         catch (Exception ex)
         {
-            return Result<long>.Fail(FailureKind.Other, $"부분 파일 크기를 읽지 못했다: {ex.Message}");
+            return Result<long>.Fail(FailureKind.Local, $"부분 파일 크기를 읽지 못했다: {ex.Message}");
         }
 
         // A part longer than the remote size cannot be a prefix of it, so resuming would append
@@ -252,7 +252,7 @@ public sealed class FileTransferEngine
         if (expectedSize is { } total && local > total)
         {
             // 원본보다 큰 잔해는 다른 파일의 잔해다.
-            return Result<long>.Fail(FailureKind.Other,
+            return Result<long>.Fail(FailureKind.Local,
                 $"부분 파일이 원본보다 크다({local} > {total}) — 다른 파일의 잔해로 보여 이어받지 않는다");
         }
 
@@ -273,14 +273,14 @@ public sealed class FileTransferEngine
         }
         catch (Exception ex)
         {
-            return Result<string>.Fail(FailureKind.Other, $"받은 파일 크기를 읽지 못했다: {ex.Message}");
+            return Result<string>.Fail(FailureKind.Local, $"받은 파일 크기를 읽지 못했다: {ex.Message}");
         }
 
         // With no size reported by the server, only the checksum, if requested, can catch a short
         // file.
         if (expectedSize is { } total && localSize != total)
         {
-            return Result<string>.Fail(FailureKind.VerificationFailed,
+            return Result<string>.Fail(FailureKind.Protocol,
                 $"크기가 맞지 않는다: 받은 {localSize}바이트, 서버가 말한 {total}바이트");
         }
 
@@ -302,14 +302,14 @@ public sealed class FileTransferEngine
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return Result<string>.Fail(FailureKind.Other, $"체크섬을 계산하지 못했다: {ex.Message}");
+            return Result<string>.Fail(FailureKind.Local, $"체크섬을 계산하지 못했다: {ex.Message}");
         }
 
         // The remote value is trimmed and compared case-insensitively, because ToHexString yields
         // uppercase while services may return lowercase hex or add whitespace.
         return string.Equals(local, remote.Value.Trim(), StringComparison.OrdinalIgnoreCase)
             ? Result<string>.Ok(local)
-            : Result<string>.Fail(FailureKind.VerificationFailed,
+            : Result<string>.Fail(FailureKind.Protocol,
                 $"체크섬이 맞지 않는다: 받은 {local}, 서버가 말한 {remote.Value.Trim()}");
     }
 
@@ -361,7 +361,7 @@ public sealed class FileTransferEngine
         var local = new FileInfo(request.LocalPath);
         if (!local.Exists)
         {
-            return Fail(FailureKind.Other, $"올릴 파일이 없다: {request.LocalPath}");
+            return Fail(FailureKind.Local, $"올릴 파일이 없다: {request.LocalPath}");
         }
 
         var localSize = local.Length;
@@ -430,14 +430,14 @@ public sealed class FileTransferEngine
         catch (Exception ex)
         {
             await destination.DisposeAsync().ConfigureAwait(false);
-            return Fail(FailureKind.Other, $"로컬 파일을 읽지 못했다: {ex.Message}");
+            return Fail(FailureKind.Local, $"로컬 파일을 읽지 못했다: {ex.Message}");
         }
 
         await destination.DisposeAsync().ConfigureAwait(false);
 
         if (destination.Completion is not Result done)
         {
-            return Fail(FailureKind.VerificationFailed, "백엔드가 전송 완료를 알려 주지 않았다");
+            return Fail(FailureKind.Protocol, "백엔드가 전송 완료를 알려 주지 않았다");
         }
 
         if (done.IsFailure)
@@ -529,7 +529,7 @@ public sealed class FileTransferEngine
         if (remote > localSize)
         {
             return Result<long>.Fail(
-                FailureKind.VerificationFailed,
+                FailureKind.Protocol,
                 $"원격 부분 파일이 로컬 원본보다 크다({remote} > {localSize}) — 다른 파일의 잔해로 보여 이어 올리지 않는다");
         }
 
@@ -553,7 +553,7 @@ public sealed class FileTransferEngine
         // prefix and the new bytes.
         if (remote.Value.Size is { } serverSize && serverSize != localSize)
         {
-            return Result<string>.Fail(FailureKind.VerificationFailed,
+            return Result<string>.Fail(FailureKind.Protocol,
                 $"크기가 맞지 않는다: 올린 {localSize}바이트, 서버가 말한 {serverSize}바이트");
         }
 
@@ -577,12 +577,12 @@ public sealed class FileTransferEngine
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return Result<string>.Fail(FailureKind.Other, $"체크섬을 계산하지 못했다: {ex.Message}");
+            return Result<string>.Fail(FailureKind.Local, $"체크섬을 계산하지 못했다: {ex.Message}");
         }
 
         return string.Equals(local, sent.Value.Trim(), StringComparison.OrdinalIgnoreCase)
             ? Result<string>.Ok(local)
-            : Result<string>.Fail(FailureKind.VerificationFailed,
+            : Result<string>.Fail(FailureKind.Protocol,
                 $"체크섬이 맞지 않는다: 올린 {local}, 서버가 말한 {sent.Value.Trim()}");
     }
 
@@ -616,7 +616,7 @@ public sealed class FileTransferEngine
         // cross directories.
         if (!remote.Parent.TryCombine(remote.Name + PartSuffix, out var part, out var error))
         {
-            return Result<RemotePath>.Fail(FailureKind.InvalidInput, $"부분 파일 경로를 만들지 못했다: {error}");
+            return Result<RemotePath>.Fail(FailureKind.Rejected, $"부분 파일 경로를 만들지 못했다: {error}");
         }
 
         return Result<RemotePath>.Ok(part);

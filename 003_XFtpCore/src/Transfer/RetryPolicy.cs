@@ -69,25 +69,25 @@ public sealed record RetryPolicy
     /// </summary>
     public static bool IsRetryable(Failure failure, out string reason)
     {
-        // Only TransientNetwork returns true; every other kind, including unknown ones, stops with
+        // Only Transient returns true; every other kind, including unknown ones, stops with
         // a reason.
         switch (failure.Kind)
         {
-            case FailureKind.TransientNetwork:
+            case FailureKind.Transient:
                 reason = "일시적 실패";
                 return true;
 
             case FailureKind.Security:
                 reason = "보안 실패는 사람이 결정해야 한다 — 재시도하지 않고 멈춘다";
                 return false;
-            case FailureKind.Blocked:
+            case FailureKind.Rejected:
                 reason = "안전 검사에 걸렸다 — 재시도해도 같은 결과이므로 멈춘다";
                 return false;
 
             case FailureKind.NotFound:
                 reason = "없는 경로는 다시 물어도 없다";
                 return false;
-            case FailureKind.Forbidden:
+            case FailureKind.AccessDenied:
                 reason = "권한이 없는 것은 다시 시도해도 같다";
                 return false;
             case FailureKind.AlreadyExists:
@@ -96,7 +96,7 @@ public sealed record RetryPolicy
             case FailureKind.Unsupported:
                 reason = "서버가 지원하지 않는 동작이다";
                 return false;
-            case FailureKind.LocalIo:
+            case FailureKind.Local:
                 reason = "로컬 디스크·파일 문제는 저절로 낫지 않는다";
                 return false;
 
@@ -104,7 +104,7 @@ public sealed record RetryPolicy
                 reason = "취소된 것은 재시도하지 않는다";
                 return false;
 
-            case FailureKind.ProtocolViolation:
+            case FailureKind.Protocol:
                 reason = "프로토콜 위반 응답 — 방언 문제일 수 있어 재시도하지 않는다";
                 return false;
 

@@ -85,7 +85,7 @@ public sealed class TransferPlanner
         // depths 0, 1 and 2 and skips their children at depth 3.
         if (depth > _options.MaxDepth)
         {
-            skipped.Add(new Failure(FailureKind.OutsideRoot, $"깊이 {_options.MaxDepth} 를 넘어 더 내려가지 않았다: {remoteDirectory}"));
+            skipped.Add(new Failure(FailureKind.Rejected, $"깊이 {_options.MaxDepth} 를 넘어 더 내려가지 않았다: {remoteDirectory}"));
             return Result.Ok();
         }
 
@@ -94,7 +94,7 @@ public sealed class TransferPlanner
         if (!visited.Add(remoteDirectory.Value))
         {
             // 링크 루프. 순환을 빠져나오지 못하는 경우가 없도록 여기서 끊는다.
-            skipped.Add(new Failure(FailureKind.OutsideRoot, $"이미 지나온 디렉터리다(링크 루프): {remoteDirectory}"));
+            skipped.Add(new Failure(FailureKind.Rejected, $"이미 지나온 디렉터리다(링크 루프): {remoteDirectory}"));
             return Result.Ok();
         }
 
@@ -118,7 +118,7 @@ public sealed class TransferPlanner
             // it once the list is full.
             if (transfers.Count >= _options.MaxFiles)
             {
-                return Result.Fail(FailureKind.OutsideRoot,
+                return Result.Fail(FailureKind.Rejected,
                     $"파일이 {_options.MaxFiles} 개를 넘었다 — 잘라서 진행하지 않고 멈춘다. 범위를 좁혀 다시 하라");
             }
 
@@ -126,7 +126,7 @@ public sealed class TransferPlanner
             // its name is used for anything.
             if (!entry.Path.IsUnder(remoteDirectory))
             {
-                skipped.Add(new Failure(FailureKind.OutsideRoot, $"목록이 상위를 가리켰다: {entry.Path}", entry.RawListingLine));
+                skipped.Add(new Failure(FailureKind.Rejected, $"목록이 상위를 가리켰다: {entry.Path}", entry.RawListingLine));
                 continue;
             }
 
@@ -134,7 +134,7 @@ public sealed class TransferPlanner
 
             if (entry.Kind == EntryKind.Symlink && !_options.FollowSymlinks)
             {
-                skipped.Add(new Failure(FailureKind.SymlinkBlocked, $"심볼릭 링크는 따라가지 않는다: {entry.Path} → {entry.LinkTarget ?? "?"}"));
+                skipped.Add(new Failure(FailureKind.Rejected, $"심볼릭 링크는 따라가지 않는다: {entry.Path} → {entry.LinkTarget ?? "?"}"));
                 continue;
             }
 
@@ -156,7 +156,7 @@ public sealed class TransferPlanner
             // localRoot, so the parent directory cannot be reached this way.
             if (!LocalNameRules.IsUnder(localRoot, localPath, out var rejected))
             {
-                skipped.Add(new Failure(FailureKind.OutsideRoot, rejected));
+                skipped.Add(new Failure(FailureKind.Rejected, rejected));
                 continue;
             }
 
@@ -181,7 +181,7 @@ public sealed class TransferPlanner
             // downloaded as a file.
             if (entry.Kind == EntryKind.Unknown)
             {
-                skipped.Add(new Failure(FailureKind.RemoteError, $"목록 줄을 해석하지 못해 종류를 모른다: {entry.Path}", entry.RawListingLine));
+                skipped.Add(new Failure(FailureKind.Protocol, $"목록 줄을 해석하지 못해 종류를 모른다: {entry.Path}", entry.RawListingLine));
                 continue;
             }
 
@@ -209,14 +209,14 @@ public sealed class TransferPlanner
     {
         if (depth > _options.MaxDepth)
         {
-            skipped.Add(new Failure(FailureKind.OutsideRoot, $"깊이 {_options.MaxDepth} 를 넘어 더 내려가지 않았다: {localDirectory}"));
+            skipped.Add(new Failure(FailureKind.Rejected, $"깊이 {_options.MaxDepth} 를 넘어 더 내려가지 않았다: {localDirectory}"));
             return Result.Ok();
         }
 
         var info = new DirectoryInfo(localDirectory);
         if (!info.Exists)
         {
-            skipped.Add(new Failure(FailureKind.LocalError, $"로컬 디렉터리가 없다: {localDirectory}"));
+            skipped.Add(new Failure(FailureKind.Local, $"로컬 디렉터리가 없다: {localDirectory}"));
             return Result.Ok();
         }
 
@@ -232,7 +232,7 @@ public sealed class TransferPlanner
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
         {
             // 내려가며 만나는 권한 실패를 통째로 흘려보내지 않고 건너뜀 목록에 남긴다.
-            skipped.Add(new Failure(FailureKind.LocalError, $"로컬 디렉터리를 읽지 못했다: {ex.Message}"));
+            skipped.Add(new Failure(FailureKind.Local, $"로컬 디렉터리를 읽지 못했다: {ex.Message}"));
             return Result.Ok();
         }
 
@@ -240,7 +240,7 @@ public sealed class TransferPlanner
         {
             if (transfers.Count >= _options.MaxFiles)
             {
-                return Result.Fail(FailureKind.OutsideRoot,
+                return Result.Fail(FailureKind.Rejected,
                     $"파일이 {_options.MaxFiles} 개를 넘었다 — 잘라서 진행하지 않고 멈춘다. 범위를 좁혀 다시 하라");
             }
 
@@ -249,7 +249,7 @@ public sealed class TransferPlanner
             var isDirectory = (entry.Attributes & FileAttributes.Directory) != 0;
             if (entry.LinkTarget is not null && !_options.FollowSymlinks)
             {
-                skipped.Add(new Failure(FailureKind.SymlinkBlocked, $"심볼릭 링크는 따라가지 않는다: {entry.FullName}"));
+                skipped.Add(new Failure(FailureKind.Rejected, $"심볼릭 링크는 따라가지 않는다: {entry.FullName}"));
                 continue;
             }
 
@@ -262,7 +262,7 @@ public sealed class TransferPlanner
             // still plans.
             if (!remoteDirectory.TryCombine(entry.Name, out var remote, out var reason))
             {
-                skipped.Add(new Failure(FailureKind.OutsideRoot, $"'{entry.Name}' 을 원격 이름으로 쓸 수 없다: {reason}"));
+                skipped.Add(new Failure(FailureKind.Rejected, $"'{entry.Name}' 을 원격 이름으로 쓸 수 없다: {reason}"));
                 continue;
             }
 

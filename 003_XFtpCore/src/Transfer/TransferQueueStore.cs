@@ -95,7 +95,7 @@ public sealed class TransferQueueStore
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return Result.Fail(FailureKind.Io, "큐를 저장하지 못했다: " + ex.Message);
+            return Result.Fail(FailureKind.Local, "큐를 저장하지 못했다: " + ex.Message);
         }
     }
 
@@ -121,11 +121,11 @@ public sealed class TransferQueueStore
         }
         catch (JsonException ex)
         {
-            return Result<IReadOnlyList<PersistedTransfer>>.Fail(FailureKind.Io, "큐 파일을 읽을 수 없다(형식 오류): " + ex.Message);
+            return Result<IReadOnlyList<PersistedTransfer>>.Fail(FailureKind.Local, "큐 파일을 읽을 수 없다(형식 오류): " + ex.Message);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return Result<IReadOnlyList<PersistedTransfer>>.Fail(FailureKind.Io, "큐 파일을 읽지 못했다: " + ex.Message);
+            return Result<IReadOnlyList<PersistedTransfer>>.Fail(FailureKind.Local, "큐 파일을 읽지 못했다: " + ex.Message);
         }
     }
 
@@ -139,7 +139,7 @@ public sealed class TransferQueueStore
             // are still restored.
             if (!RemotePath.TryParse(item.Remote, default(ReadOnlyMemory<byte>), out RemotePath remote, out string reason))
             {
-                problems.Add(new Failure(FailureKind.InvalidArgument, "저장된 원격 경로를 쓸 수 없다: " + reason, item.Remote));
+                problems.Add(new Failure(FailureKind.Local, "저장된 원격 경로를 쓸 수 없다: " + reason, item.Remote));
                 continue;
             }
 

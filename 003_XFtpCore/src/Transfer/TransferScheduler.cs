@@ -88,7 +88,7 @@ public sealed class TransferScheduler
             catch (Exception ex)
             {
                 // 예상 못 한 예외는 실패 결과로 바꿔 공통 처리로 넘긴다.
-                outcome = Result<TransferOutcome>.Fail(FailureKind.Unknown,
+                outcome = Result<TransferOutcome>.Fail(FailureKind.Local,
                     $"전송 중 예상 못 한 예외: {ex.GetType().Name}: {ex.Message}");
             }
         }

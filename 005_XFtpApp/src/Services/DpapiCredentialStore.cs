@@ -54,7 +54,7 @@ public sealed class DpapiCredentialStore : ICredentialStore
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return Result.Fail(FailureKind.LocalIo,
+            return Result.Fail(FailureKind.Local,
                 "자격증명을 저장하지 못했다: " + ex.GetType().Name);
         }
     }
@@ -86,12 +86,12 @@ public sealed class DpapiCredentialStore : ICredentialStore
         }
         catch (CryptographicException)
         {
-            return Result<string>.Fail(FailureKind.ServiceChanged,
+            return Result<string>.Fail(FailureKind.Local,
                 "자격증명을 풀 수 없다 — 다른 Windows 계정에서 저장했거나 파일이 손상됐다");
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            return Result<string>.Fail(FailureKind.LocalIo,
+            return Result<string>.Fail(FailureKind.Local,
                 "자격증명을 읽지 못했다: " + ex.GetType().Name);
         }
     }
@@ -117,7 +117,7 @@ public sealed class DpapiCredentialStore : ICredentialStore
         }
         catch (Exception ex)
         {
-            return ValueTask.FromResult<Result>(Result.Fail(FailureKind.LocalIo,
+            return ValueTask.FromResult<Result>(Result.Fail(FailureKind.Local,
                 "자격증명을 지우지 못했다: " + ex.GetType().Name));
         }
     }
@@ -131,7 +131,7 @@ public sealed class DpapiCredentialStore : ICredentialStore
             || siteId is "." or "..";
         if (looksBad)
         {
-            return Result<string>.Fail(FailureKind.PermanentFailure,
+            return Result<string>.Fail(FailureKind.Rejected,
                 "사이트 식별자를 파일 이름으로 쓸 수 없다: " + siteId);
         }
 

@@ -44,7 +44,7 @@ public sealed class RemoteDirectoryTree
         // malformed path fails that expansion only.
         if (!RemotePath.TryParse(node.FullPath, default, out var path, out var reason))
         {
-            return Result<IReadOnlyList<DirectoryNodeViewModel>>.Fail(FailureKind.InvalidPath, reason);
+            return Result<IReadOnlyList<DirectoryNodeViewModel>>.Fail(FailureKind.Rejected, reason);
         }
 
         var leased = await this._pool.RentAsync(ct);

@@ -284,7 +284,7 @@ public sealed class ShellViewModel : ObservableBase
         catch (Exception ex)
         {
             // 화면까지 예외가 올라가지 않게 한다.
-            Warn(new Failure(FailureKind.Io,
+            Warn(new Failure(FailureKind.Local,
                 $"접속 중 예상 못 한 오류: {ex.GetType().Name}: {ex.Message}"));
             StatusText = "접속 실패";
         }
@@ -602,7 +602,7 @@ public sealed class ShellViewModel : ObservableBase
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
         {
             return Result<IReadOnlyList<FileRowViewModel>>.Fail(
-                FailureKind.Io, $"로컬 목록을 읽지 못했다: {ex.Message}");
+                FailureKind.Local, $"로컬 목록을 읽지 못했다: {ex.Message}");
         }
 
         return Result<IReadOnlyList<FileRowViewModel>>.Ok(rows);
@@ -756,7 +756,7 @@ public sealed class ShellViewModel : ObservableBase
         }
 
         Warn(new XFtp.Abstractions.Failure(
-            XFtp.Abstractions.FailureKind.Encoding,
+            XFtp.Abstractions.FailureKind.Protocol,
             $"목록 {report.Unparsed.Count}줄을 해석하지 못했다 — 그 항목들은 화면에 없다",
             report.Unparsed[0].ServerResponse));
     }
@@ -795,7 +795,7 @@ public sealed class ShellViewModel : ObservableBase
         // rule from it.
         if (RemoteCapabilities is null)
         {
-            Warn(new Failure(FailureKind.NotConnected, "연결되어 있지 않아 비교할 수 없다"));
+            Warn(new Failure(FailureKind.Unsupported, "연결되어 있지 않아 비교할 수 없다"));
             return;
         }
 

@@ -81,7 +81,7 @@ public sealed class TransferQueueViewModel : ObservableBase
             {
                 if (row.IsDirectory)
                 {
-                    _log.Warn(new Failure(FailureKind.NotSupported,
+                    _log.Warn(new Failure(FailureKind.Unsupported,
                         "디렉터리 재귀 전송은 아직 없다: " + row.Name, null, null));
                 }
 
@@ -114,7 +114,7 @@ public sealed class TransferQueueViewModel : ObservableBase
         // anything is queued.
         if (!RemotePath.TryParse(remoteDirectory, out RemotePath directory, out string why))
         {
-            _log.Warn(new Failure(FailureKind.PermanentFailure,
+            _log.Warn(new Failure(FailureKind.Rejected,
                 "원격 경로를 알 수 없다: " + why, null, null));
             return;
         }
@@ -125,7 +125,7 @@ public sealed class TransferQueueViewModel : ObservableBase
         {
             if (row.IsDirectory)
             {
-                _log.Warn(new Failure(FailureKind.NotSupported,
+                _log.Warn(new Failure(FailureKind.Unsupported,
                     "디렉터리 재귀 전송은 아직 없다: " + row.Name, null, null));
                 continue;
             }
@@ -134,7 +134,7 @@ public sealed class TransferQueueViewModel : ObservableBase
             // queued.
             if (!directory.TryCombine(row.Name, out RemotePath target, out string problem))
             {
-                _log.Warn(new Failure(FailureKind.PermanentFailure,
+                _log.Warn(new Failure(FailureKind.Rejected,
                     $"'{row.Name}' 를 원격 이름으로 쓸 수 없다: {problem}", null, null));
                 continue;
             }
@@ -173,7 +173,7 @@ public sealed class TransferQueueViewModel : ObservableBase
     {
         if (pool is null)
         {
-            _log.Warn(new Failure(FailureKind.NotSupported, "연결되어 있지 않다", null, null));
+            _log.Warn(new Failure(FailureKind.Unsupported, "연결되어 있지 않다", null, null));
             return;
         }
 
@@ -264,7 +264,7 @@ public sealed class TransferQueueViewModel : ObservableBase
     {
         if (!RemotePath.TryParse(remoteDirectory, out RemotePath directory, out string why))
         {
-            _log.Warn(new Failure(FailureKind.PermanentFailure,
+            _log.Warn(new Failure(FailureKind.Rejected,
                 "원격 경로를 알 수 없다: " + why, null, null));
             return;
         }
@@ -275,7 +275,7 @@ public sealed class TransferQueueViewModel : ObservableBase
         {
             if (!directory.TryCombine(row.Name, out RemotePath target, out string problem))
             {
-                _log.Warn(new Failure(FailureKind.PermanentFailure,
+                _log.Warn(new Failure(FailureKind.Rejected,
                     $"'{row.Name}': {problem}", null, null));
                 continue;
             }
@@ -324,7 +324,7 @@ public sealed class TransferQueueViewModel : ObservableBase
     {
         if (pool is null)
         {
-            _log.Warn(new Failure(FailureKind.NotSupported, "연결되어 있지 않아 큐를 돌릴 수 없다", null, null));
+            _log.Warn(new Failure(FailureKind.Unsupported, "연결되어 있지 않아 큐를 돌릴 수 없다", null, null));
             return;
         }
 
@@ -396,7 +396,7 @@ public sealed class TransferQueueViewModel : ObservableBase
         // attach to.
         if (siteId is null)
         {
-            _log.Warn(new Failure(FailureKind.NotSupported, "연결된 사이트가 없어 큐를 저장하지 않았다", null, null));
+            _log.Warn(new Failure(FailureKind.Unsupported, "연결된 사이트가 없어 큐를 저장하지 않았다", null, null));
             return;
         }
         var store = new TransferQueueStore(path);
