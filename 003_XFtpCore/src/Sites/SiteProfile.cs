@@ -55,3 +55,14 @@ public sealed record SiteProfile
     /// <summary>이 사이트가 암호화되지 않는 프로토콜인지.</summary>
     public bool IsPlaintext => Protocol == SiteProtocol.Ftp;
 }
+
+/// <summary>사이트에 붙는 방식.</summary>
+public enum SiteProtocol
+{
+    /// <summary>평문 FTP.</summary>
+    Ftp,
+    /// <summary>평문으로 붙은 뒤 AUTH TLS 로 올린다.</summary>
+    FtpsExplicit,
+    /// <summary>처음부터 TLS (implicit).</summary>
+    Ftps
+}

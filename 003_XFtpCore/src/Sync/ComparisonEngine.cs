@@ -102,7 +102,7 @@ public sealed class ComparisonEngine
         }
 
         // 원격이 시각을 주지 않으면 크기만으로 판단한다.
-        if (remote.ModifiedUtc is not { } remoteModifiedUtcRaw || remote.ModifiedPrecision == TimestampPrecision.Unavailable)
+        if (remote.ModifiedUtc is not { } remoteModifiedUtcRaw || remote.ModifiedPrecision == TimestampPrecision.Unknown)
         {
             return sizeMatches
                 ? row(ComparisonVerdict.Same, $"크기가 같고({remoteSize}바이트) 서버가 시각을 알려 주지 않는다")
@@ -160,7 +160,7 @@ public sealed class ComparisonEngine
         note = string.Empty;
 
         // 원격 시각이 분 단위면 그 오차만큼 '같다' 기준을 넓히고 보고서에 이유를 남긴다.
-        if (remote.ModifiedPrecision == TimestampPrecision.MinuteOnly)
+        if (remote.ModifiedPrecision == TimestampPrecision.Minute)
         {
             // A minute-precision stamp can sit up to 60 s away from the real time, so that much is
             // added on top of the configured tolerance.

@@ -40,3 +40,15 @@ public sealed record ComparisonOptions
     /// </summary>
     public bool CaseSensitive { get; init; } = true;
 }
+
+/// <summary>비교 판정.</summary>
+public enum ComparisonVerdict
+{
+    Same,
+    LocalOnly,
+    RemoteOnly,
+    LocalNewer,
+    RemoteNewer,
+    DiffersUndecidable,
+    TypeConflict
+}

@@ -11,7 +11,7 @@ namespace XFtp.Core.Transfer;
 /// 한 벌만 지키도록 공용 코드에 산다 — 백엔드가 직접 파일을 읽고 쓰면 크기 대조와
 /// 이어받기 규칙이 백엔드마다 다른 구현으로 늘어난다.
 /// 받기의 이어받기는 로컬 부분 파일의 크기와 백엔드의
-/// <see cref="Capabilities.Resume"/> 선언으로 가른다.
+/// <see cref="BackendCapabilities.Resume"/> 선언으로 가른다.
 /// </summary>
 public sealed class FileTransferEngine
 {
@@ -126,7 +126,7 @@ public sealed class FileTransferEngine
             };
             await using var part = new FileStream(partPath, fileOptions);
             written = await TransferPipeline.RunAsync(
-                source, part, readFromStream: false,
+                source, part, sourceIsDisk: false,
                 _disk, _rate, offset, expectedSize, clock, progress,
                 BufferSize, _queueDepth, ct).ConfigureAwait(false);
 
@@ -214,7 +214,7 @@ public sealed class FileTransferEngine
 
     /// <summary>
     /// 어디까지 이미 받았는지는 로컬 부분 파일의 실제 크기가 정한다.
-    /// 이어받기는 백엔드가 <see cref="Capabilities.Resume"/>를 지원할 때만 한다.
+    /// 이어받기는 백엔드가 <see cref="BackendCapabilities.Resume"/>를 지원할 때만 한다.
     /// </summary>
     private static Result<long> ResolveResumeOffset(
         IFileSystemBackend backend,
@@ -233,7 +233,7 @@ public sealed class FileTransferEngine
         {
             return Result<long>.Fail(
                 FailureKind.Unsupported,
-                backend.Capabilities.Explain(nameof(Capabilities.Resume)));
+                backend.Capabilities.Explain(nameof(BackendCapabilities.Resume)));
         }
 
         long local;
@@ -383,7 +383,7 @@ public sealed class FileTransferEngine
         // file would stay under the part name, so it is refused before any bytes are sent.
         if (!backend.Capabilities.AtomicRename)
         {
-            return Fail(FailureKind.Unsupported, backend.Capabilities.Explain(nameof(Capabilities.AtomicRename)));
+            return Fail(FailureKind.Unsupported, backend.Capabilities.Explain(nameof(BackendCapabilities.AtomicRename)));
         }
 
         var resume = await ResolveRemoteResumeOffsetAsync(backend, request, partPath.Value, localSize, ct).ConfigureAwait(false);
@@ -392,9 +392,16 @@ public sealed class FileTransferEngine
             return resume.ToFailure<TransferOutcome>();
         }
 
+        // 부분 파일을 열기 전에 원격 부모 폴더를 만든다 — 폴더째 올리는 계획은 로컬 트리만 읽었다.
+        var parent = await EnsureRemoteDirectoryAsync(backend, request.Remote.Parent, ct).ConfigureAwait(false);
+        if (parent.IsFailure)
+        {
+            return Result<TransferOutcome>.Fail(parent.Failure);
+        }
+
         var offset = resume.Value;
         var opened = await backend.OpenWriteAsync(
-            partPath.Value, offset, offset > 0 ? WriteMode.Resume : WriteMode.Create, ct)
+            partPath.Value, offset, offset > 0 ? WriteMode.Resume : WriteMode.Overwrite, ct)
             .ConfigureAwait(false);
         if (opened.IsFailure)
         {
@@ -416,7 +423,7 @@ public sealed class FileTransferEngine
             }
 
             written = await TransferPipeline.RunAsync(
-                source, destination, readFromStream: true,
+                source, destination, sourceIsDisk: true,
                 _disk, _rate, offset, localSize, clock, progress,
                 BufferSize, _queueDepth, ct).ConfigureAwait(false);
         }
@@ -519,7 +526,7 @@ public sealed class FileTransferEngine
         {
             return Result<long>.Fail(
                 FailureKind.Unsupported,
-                backend.Capabilities.Explain(nameof(Capabilities.Resume)));
+                backend.Capabilities.Explain(nameof(BackendCapabilities.Resume)));
         }
 
         var part = await backend.StatAsync(partPath, ct).ConfigureAwait(false);
@@ -599,7 +606,7 @@ public sealed class FileTransferEngine
 
         if (!backend.Capabilities.CanSetTimestamp)
         {
-            return $"; 시각 보존 불가: {backend.Capabilities.Explain(nameof(Capabilities.CanSetTimestamp))}";
+            return $"; 시각 보존 불가: {backend.Capabilities.Explain(nameof(BackendCapabilities.CanSetTimestamp))}";
         }
 
         // Timestamp failure here is returned as text and never fails the transfer that has already
@@ -608,6 +615,27 @@ public sealed class FileTransferEngine
             request.Remote, new DateTimeOffset(local.LastWriteTimeUtc), ct)
             .ConfigureAwait(false);
         return stamped.IsFailure ? $"; 시각 보존 실패: {stamped.Failure.Message}" : string.Empty;
+    }
+
+    private static async ValueTask<Result> EnsureRemoteDirectoryAsync(
+        IFileSystemBackend backend,
+        RemotePath directory,
+        CancellationToken ct)
+    {
+        if (directory.IsRoot || (await backend.StatAsync(directory, ct).ConfigureAwait(false)).IsSuccess)
+        {
+            return Result.Ok();
+        }
+
+        var parent = await EnsureRemoteDirectoryAsync(backend, directory.Parent, ct).ConfigureAwait(false);
+        if (parent.IsFailure)
+        {
+            return parent;
+        }
+
+        // Another worker may have made the same folder in the meantime.
+        var created = await backend.CreateDirectoryAsync(directory, ct).ConfigureAwait(false);
+        return created.IsFailure && created.Failure.Kind != FailureKind.AlreadyExists ? created : Result.Ok();
     }
 
     private static Result<RemotePath> MakePartPath(RemotePath remote)

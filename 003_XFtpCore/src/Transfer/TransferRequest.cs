@@ -22,3 +22,19 @@ public sealed record TransferRequest
 
     public bool PreserveTimestamp { get; init; }
 }
+
+/// <summary>목적지에 같은 이름이 있을 때의 규칙.</summary>
+public enum OverwriteRule
+{
+    Fail,
+    Skip,
+    Overwrite,
+    Resume
+}
+
+/// <summary>전송 방향.</summary>
+public enum TransferDirection
+{
+    Download,
+    Upload
+}

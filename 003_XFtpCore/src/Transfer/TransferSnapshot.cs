@@ -20,3 +20,18 @@ public sealed record TransferSnapshot
     public TransferOutcome? Outcome { get; init; }
     public TransferProgress? Progress { get; init; }
 }
+
+/// <summary>
+/// 전송 항목의 상태. Queued 가 기본값이고, Completed 보다 앞의 상태는 모두 아직 끝나지 않은 일이다.
+/// </summary>
+public enum TransferState
+{
+    Queued,
+    Running,
+    WaitingRetry,
+    Paused,
+    Completed,
+    Skipped,
+    Failed,
+    Cancelled
+}
