@@ -117,18 +117,8 @@ public sealed class SocketFtpTransport : IFtpTransport
 
         // Data channels are wrapped only when the caller asks; the control connection's TLS state
         // is not consulted here.
-        if (!secure)
-            return Result<IFtpDataChannel>.Ok(new SocketDataChannel(data, data.GetStream()));
-
-        var upgraded = await WrapAsync(data.GetStream(), ct).ConfigureAwait(false);
-        if (upgraded.IsFailure)
-        {
-            // The wrap has already disposed the TLS stream, but the inner stream was left open, so
-            // the TCP client still has to be closed.
-            data.Dispose();
-            return Result<IFtpDataChannel>.Fail(upgraded.Failure!);
-        }
-        return Result<IFtpDataChannel>.Ok(new SocketDataChannel(data, upgraded.Value));
+        return Result<IFtpDataChannel>.Ok(new SocketDataChannel(data,
+            secure ? new DeferredTlsStream(this, data.GetStream()) : data.GetStream()));
     }
 
     public void ForceClose()
@@ -230,6 +220,64 @@ public sealed class SocketFtpTransport : IFtpTransport
                 Result.Fail(FailureKind.Security, "서버 인증서를 거절했다. 지문 " + identity.Sha256Fingerprint),
             _ => Result.Fail(FailureKind.Security, $"신뢰 판단 '{verdict}' 를 다루는 코드가 없다 — 안전한 쪽으로 거절한다"),
         };
+    }
+
+    /// <summary>
+    /// The data connection's TLS handshake waits for the first read or write, which comes after the
+    /// transfer command: a server may drop a data connection that speaks before the command arrives
+    /// (pyftpdlib does).
+    /// </summary>
+    private sealed class DeferredTlsStream(SocketFtpTransport owner, Stream inner) : Stream
+    {
+        private SslStream? _ssl;
+
+        private async ValueTask<SslStream> ReadyAsync(CancellationToken ct)
+        {
+            if (_ssl != null) return _ssl;
+            // A failed wrap has already disposed its TLS stream; the socket closes with the channel.
+            var wrapped = await owner.WrapAsync(inner, ct).ConfigureAwait(false);
+            return _ssl = wrapped.IsSuccess ? wrapped.Value : throw new IOException(wrapped.Failure!.ToString());
+        }
+
+        public override bool CanRead => true;
+        public override bool CanWrite => true;
+        public override bool CanSeek => false;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) =>
+            await (await ReadyAsync(cancellationToken).ConfigureAwait(false)).ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
+
+        public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) =>
+            await (await ReadyAsync(cancellationToken).ConfigureAwait(false)).WriteAsync(buffer, cancellationToken).ConfigureAwait(false);
+
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+            ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+
+        public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+            WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+
+        public override int Read(byte[] buffer, int offset, int count) =>
+            ReadAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
+
+        public override void Write(byte[] buffer, int offset, int count) =>
+            WriteAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
+
+        public override void Flush() => _ssl?.Flush();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+
+        public override async ValueTask DisposeAsync()
+        {
+            if (_ssl != null) await _ssl.DisposeAsync().ConfigureAwait(false);
+            await inner.DisposeAsync().ConfigureAwait(false);
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) DisposeAsync().AsTask().GetAwaiter().GetResult();
+            base.Dispose(disposing);
+        }
     }
 
     private sealed class SocketDataChannel : IFtpDataChannel
