@@ -18,7 +18,7 @@ internal sealed class ReportLog : IDisposable
         string directory = Path.Combine(dataRoot ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "xftp"), "logs"); Directory.CreateDirectory(directory); Cleanup(directory, now); string path = Path.Combine(directory, $"session-{now.UtcDateTime:yyyyMMdd-HHmmss-fff}.xlogb"); return new ReportLog(path, new BinaryLogWriter(path, CompressionLevel.Optimal));
     }
 
-    public void WriteStartup() { _writer.Write(BinaryLogLevel.Info, 1000, "Application.Lifetime", "Application started", null); _writer.Flush(); }
+    public void WriteStartup() { _writer.Write(BinaryLogLevel.Information, 1000, "Application.Lifetime", "Application started", null); _writer.Flush(); }
     public void Flush() => _writer.Flush();
     public void Dispose() => _writer.Dispose();
 
