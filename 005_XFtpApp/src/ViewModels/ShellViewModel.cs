@@ -352,13 +352,13 @@ public sealed class ShellViewModel : ObservableBase
 
     // ---------------------------------------------------------------- 보조
 
-    private static FtpConnectionSettings BuildSettings(SiteProfile site, string password)
+    private FtpConnectionSettings BuildSettings(SiteProfile site, string password)
     {
-        // Any protocol value other than PlainFtp and Ftps, including values added later, maps to
+        // Any protocol value other than Ftp and Ftps, including values added later, maps to
         // explicit TLS; DescribeConnection uses the same fallback so the summary matches.
         var mode = site.Protocol switch
         {
-            SiteProtocol.PlainFtp => FtpTlsMode.None,
+            SiteProtocol.Ftp => FtpTlsMode.None,
             SiteProtocol.Ftps => FtpTlsMode.Implicit,
             _ => FtpTlsMode.Explicit,
         };
@@ -387,6 +387,7 @@ public sealed class ShellViewModel : ObservableBase
             Tls = new FtpTlsOptions
             {
                 Mode = mode,
+                Trust = _trust,
             },
 
             User = site.User,
@@ -401,7 +402,7 @@ public sealed class ShellViewModel : ObservableBase
     {
         var security = site.Protocol switch
         {
-            SiteProtocol.PlainFtp => "⚠ 평문 FTP — 비밀번호와 파일이 그대로 흐른다",
+            SiteProtocol.Ftp => "⚠ 평문 FTP — 비밀번호와 파일이 그대로 흐른다",
             SiteProtocol.Ftps => "🔒 FTPS (implicit)",
             _ => "🔒 FTPS (explicit)",
         };
@@ -449,11 +450,11 @@ public sealed class ShellViewModel : ObservableBase
 
     public string LocalNameHeader => _localSort.Header(RowSortKey.Name);
     public string LocalSizeHeader => _localSort.Header(RowSortKey.Size);
-    public string LocalTypeHeader => _localSort.Header(RowSortKey.Kind);
+    public string LocalTypeHeader => _localSort.Header(RowSortKey.Type);
     public string LocalModifiedHeader => _localSort.Header(RowSortKey.Modified);
     public string RemoteNameHeader => _remoteSort.Header(RowSortKey.Name);
     public string RemoteSizeHeader => _remoteSort.Header(RowSortKey.Size);
-    public string RemoteTypeHeader => _remoteSort.Header(RowSortKey.Kind);
+    public string RemoteTypeHeader => _remoteSort.Header(RowSortKey.Type);
     public string RemoteModifiedHeader => _remoteSort.Header(RowSortKey.Modified);
 
     private void NotifyLocalHeaders()

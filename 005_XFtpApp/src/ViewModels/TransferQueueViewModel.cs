@@ -28,7 +28,7 @@ public sealed class TransferQueueViewModel : ObservableBase
     {
         _log = log;
         _queue = new TransferQueue();
-        _rate = new RateLimiter();
+        _rate = new RateLimiter(bytesPerSecond: 0);
         Pending = [];
         Failed = [];
         Finished = [];
@@ -493,9 +493,9 @@ public sealed class TransferQueueViewModel : ObservableBase
         foreach (TransferSnapshot snapshot in _queue.Snapshot())
         {
             var row = new QueueRowViewModel(snapshot);
-            // This relies on the enum order: every state below Succeeded counts as still pending,
+            // This relies on the enum order: every state below Completed counts as still pending,
             // and anything past it other than Failed goes to Finished.
-            if (snapshot.State < TransferState.Succeeded)
+            if (snapshot.State < TransferState.Completed)
             {
                 Pending.Add(row);
             }
@@ -514,7 +514,7 @@ public sealed class TransferQueueViewModel : ObservableBase
     {
         IReadOnlyDictionary<TransferState, int> counts = _queue.Counts();
         return string.Create(System.Globalization.CultureInfo.CurrentCulture,
-            $"완료 {counts.GetValueOrDefault(TransferState.Succeeded)} · " +
+            $"완료 {counts.GetValueOrDefault(TransferState.Completed)} · " +
             $"건너뜀 {counts.GetValueOrDefault(TransferState.Skipped)} · " +
             $"실패 {counts.GetValueOrDefault(TransferState.Failed)}");
     }
