@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
         QuickPassword.Password = string.Empty;
         var view = AddSession();
         view.Shell.Sites.Add(profile);
-        await view.Shell.ConnectAsync(profile, password);
+        await view.Shell.ConnectAsync(profile, password, CancellationToken.None);
         // The tab is renamed after the connect attempt finishes so the header shows the session's
         // new title.
         RenameTab(view);

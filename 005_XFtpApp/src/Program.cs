@@ -32,6 +32,8 @@ internal static class Program
 
     private static void Start()
     {
+        // The app carries the Windows App runtime itself; loading it here comes before any WinUI type.
+        Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         StartupLog.Mark("COM 래퍼 초기화");
         // WinRT COM wrappers must be set up before Application.Start creates any WinUI objects.
         ComWrappersSupport.InitializeComWrappers();
@@ -43,7 +45,7 @@ internal static class Program
             SynchronizationContext.SetSynchronizationContext(
                 new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
             StartupLog.Mark("App 생성 시작");
-            _ = StartupLog.Watch(new App());
+            StartupLog.Watch(new App());
             StartupLog.Mark("App 생성 완료");
         });
     }

@@ -227,7 +227,7 @@ public sealed partial class SessionView : UserControl
         }
         // Drops skip the conflict prompt and always overwrite existing targets.
         await Shell.Queue.EnqueueRecursiveDownloadAsync(Shell.Pool!, FileSelection.Rows(RemoteList),
-            Shell.LocalPath, Shell.BuildFilter(), OverwriteRule.OverwriteExisting, _lifetime.Token);
+            Shell.LocalPath, Shell.BuildFilter(), OverwriteRule.Overwrite, _lifetime.Token);
     }
 
     private async void OnRemoteDrop(object sender, DragEventArgs e)
@@ -237,7 +237,7 @@ public sealed partial class SessionView : UserControl
             return;
         }
         Shell.Queue.EnqueueRecursiveUpload(FileSelection.Rows(LocalList),
-            Shell.RemotePathText, Shell.BuildFilter(), OverwriteRule.OverwriteExisting);
+            Shell.RemotePathText, Shell.BuildFilter(), OverwriteRule.Overwrite);
     }
 
     private static async Task<string?> ReadPanelAsync(DragEventArgs e)
@@ -275,7 +275,7 @@ public sealed partial class SessionView : UserControl
     private static RowSortKey ParseSortKey(string key) => key switch
     {
         "size" => RowSortKey.Size,
-        "type" => RowSortKey.TypeName,
+        "type" => RowSortKey.Type,
         "modified" => RowSortKey.Modified,
         _ => RowSortKey.Name,
     };
@@ -299,7 +299,7 @@ public sealed partial class SessionView : UserControl
             return;
         }
         // The new name stays in the same folder, so a rename never moves the item.
-        var parent = path.Parent!.Value;
+        var parent = path.Parent;
         if (!parent.TryCombine(name, out var target, out var complaint))
         {
             Shell.Log.Warn(new Failure(FailureKind.Rejected, $"'{name}' 을 이름으로 쓸 수 없다: " + complaint));
@@ -346,7 +346,7 @@ public sealed partial class SessionView : UserControl
             Shell.Log.Warn(new Failure(FailureKind.Rejected, "검색 시작 경로를 알 수 없다: " + complaint));
             return;
         }
-        await Shell.Actions.SearchAsync(Shell.Pool!, from, filter.Value, limit: 2000, _lifetime.Token);
+        await Shell.Actions.SearchAsync(Shell.Pool!, from, filter.Value, maxResults: 2000, _lifetime.Token);
     }
 
     private async void OnRootKeyDown(object sender, KeyRoutedEventArgs e)
@@ -403,7 +403,7 @@ public sealed partial class SessionView : UserControl
         var focused = FocusManager.GetFocusedElement(Root.XamlRoot);
         // While a text box, password box or suggestion box has focus, keys such as Delete and F2
         // belong to that box.
-        return focused is TextBox or PasswordBox or AutoSuggestBox;
+        return focused is TextBox or Microsoft.UI.Xaml.Controls.PasswordBox or AutoSuggestBox;
     }
 
     // 폴더 트리
@@ -482,5 +482,5 @@ public sealed partial class SessionView : UserControl
 
     /// <summary>덮어쓸 것이 있으면 묻는다.</summary>
     private async Task<OverwriteRule?> ResolveOverwriteRuleAsync(int count)
-        => await Ask.AskConflictAsync($"같은 이름이 대상에 이미 있다 ({count}개). 어떻게 할까?");
+        => await Ask.AskOverwriteRuleAsync(count);
 }

@@ -135,7 +135,7 @@ public sealed class UserPrompts
         var password = new PasswordBox { Header = "비밀번호 (저장하면 DPAPI 로 암호화)" };
         var protocol = new ComboBox { Header = "프로토콜" };
         foreach (var p in Enum.GetValues<SiteProtocol>()) protocol.Items.Add(p);
-        protocol.SelectedItem = existing?.Protocol ?? SiteProtocol.Auto;
+        protocol.SelectedItem = existing?.Protocol ?? SiteProtocol.FtpsExplicit;
         var encoding = new TextBox
         {
             Header = "경로 인코딩 (비우면 자동, cp949 는 949)",
@@ -168,7 +168,7 @@ public sealed class UserPrompts
             Name = name.Text.Trim(),
             Host = host.Text.Trim(),
             Port = (int)port.Value,
-            Protocol = protocol.SelectedItem is SiteProtocol picked ? picked : SiteProtocol.Auto,
+            Protocol = protocol.SelectedItem is SiteProtocol picked ? picked : SiteProtocol.FtpsExplicit,
             User = user.Text.Trim(),
             EncodingName = encoding.Text.Trim() is { Length: > 0 } enc ? enc : null,
             MaxConcurrentTransfers = Math.Clamp((int)concurrent.Value, 1, 10),
