@@ -122,10 +122,10 @@ public sealed class TransferJobTests : IDisposable
     [Fact]
     public async Task Refuses_a_download_that_arrives_short()
     {
-        File.WriteAllBytes(_server.PathOf("shrinks.bin"), Bytes(8_000_000));
-        var run = RunAsync([Down("/shrinks.bin", Local("shrinks.bin"))], new RateLimiter(2_000_000));
+        File.WriteAllBytes(_server.PathOf("shrinks.bin"), new byte[32_000_000]);
+        var run = RunAsync([Down("/shrinks.bin", Local("shrinks.bin"))], new RateLimiter(4_000_000));
         // The server is still reading the file when it is cut, so it sends fewer bytes than it announced.
-        await Task.Delay(300);
+        await Task.Delay(200);
         using (var file = File.Open(_server.PathOf("shrinks.bin"), FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
             file.SetLength(0);
         var (_, items) = await run;
