@@ -40,6 +40,9 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
 
     public BackendCapabilities Capabilities { get; private set; }
 
+    /// <summary>제어 연결이 아직 살아 있는지. 풀이 끊긴 연결을 다시 빌려 주지 않는 데 쓴다.</summary>
+    public bool IsConnected => _control.IsConnected;
+
     /// <summary>열린 제어 채널을 백엔드로 감싼다(§6 경계 1). 자격증명과 배너는 이미 교환됐어야 한다.</summary>
     public static FtpBackend Wrap(FtpControlChannel control, int maxConcurrentTransfers = 4,
         ListingParserRegistry? parsers = null, TimeProvider? time = null)

@@ -88,9 +88,19 @@ public sealed class FtpBackendPool : IBackendPool
         }
     }
 
-    void Return(FtpBackend backend)
+    async ValueTask ReturnAsync(FtpBackend backend)
     {
-        using (_gate.EnterScope()) _idle.Push(backend);
+        // A cancelled transfer closes its connection, and a failed read or write leaves it dead:
+        // such a connection is dropped, so the next rent opens a new one.
+        if (backend.IsConnected)
+        {
+            using (_gate.EnterScope()) _idle.Push(backend);
+        }
+        else
+        {
+            using (_gate.EnterScope()) _all.Remove(backend);
+            await backend.DisposeAsync().ConfigureAwait(false);
+        }
         _slots.Release();
     }
 
@@ -123,10 +133,7 @@ public sealed class FtpBackendPool : IBackendPool
 
         public BackendCapabilities Capabilities => Backend.Capabilities;
 
-        public ValueTask DisposeAsync()
-        {
-            if (Interlocked.Exchange(ref _returned, 1) == 0) _pool.Return((FtpBackend)Backend);
-            return ValueTask.CompletedTask;
-        }
+        public ValueTask DisposeAsync() =>
+            Interlocked.Exchange(ref _returned, 1) == 0 ? _pool.ReturnAsync((FtpBackend)Backend) : ValueTask.CompletedTask;
     }
 }

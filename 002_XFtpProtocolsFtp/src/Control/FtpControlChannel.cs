@@ -80,6 +80,8 @@ public sealed partial class FtpControlChannel : IAsyncDisposable
     /// <summary>제어 연결이 TLS 로 보호되는지.</summary>
     public bool IsSecure => _transport.IsSecure;
 
+    public bool IsConnected => _transport.IsConnected;
+
     public string Host => _transport.Host;
 
     /// <summary>연결을 열고 인사말을 읽는다.</summary>

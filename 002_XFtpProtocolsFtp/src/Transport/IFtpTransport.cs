@@ -16,6 +16,9 @@ public interface IFtpTransport : IAsyncDisposable
 
     bool IsSecure { get; }
 
+    /// 연결이 아직 살아 있는지. 강제로 닫혔거나, 읽기·쓰기가 실패했거나, 상대가 끊었으면 false.
+    bool IsConnected { get; }
+
     /// AUTH TLS 이후 호출한다. 대상이 인증서를 내지 않으면 실패한다 — 평문으로 내려가지 않는다.
     ValueTask<Result> UpgradeToTlsAsync(CancellationToken ct);
 

@@ -35,6 +35,10 @@ public sealed class SocketFtpTransport : IFtpTransport
 
     public bool IsSecure => _ssl != null;
 
+    // A peer that hung up leaves the socket readable with nothing to read.
+    public bool IsConnected => _tcp.Client is { Connected: true } socket
+        && !(socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0);
+
     public string? NegotiatedProtocol => _ssl?.SslProtocol.ToString();
 
     public static async ValueTask<Result<IFtpTransport>> ConnectAsync(FtpEndpoint endpoint, FtpTlsOptions options, CancellationToken ct)

@@ -196,6 +196,12 @@ public sealed class TransferJobTests : IDisposable
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scheduler.RunAsync(pool, queue, cancel.Token));
         Assert.Equal(TransferState.Cancelled, Assert.Single(queue.Snapshot()).State);
         Assert.False(File.Exists(Local("slow.bin")));
+
+        // The cancelled transfer cut its connection; the pool opens a new one for the next run.
+        File.WriteAllText(_server.PathOf("next.txt"), "next");
+        var (result, items) = await RunAsync([Down("/next.txt", Local("next.txt"))], retry: RetryPolicy.None, pool: pool);
+        Assert.True(result.IsSuccess);
+        Assert.Equal(TransferState.Completed, Assert.Single(items).State);
     }
 
     [Fact]
