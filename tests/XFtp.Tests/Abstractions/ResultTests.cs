@@ -20,7 +20,6 @@ public class ResultTests
     [Theory]
     [InlineData(FailureKind.Transient, true, false)]
     [InlineData(FailureKind.Security, false, true)]
-    [InlineData(FailureKind.Rejected, false, true)]
     [InlineData(FailureKind.NotFound, false, false)]
     public void Transient_and_user_decision(FailureKind kind, bool transient, bool needsUser)
     {

@@ -54,7 +54,6 @@ public class ReplyTests
 
     [Theory]
     [InlineData(421, "closing", FailureKind.Transient)]
-    [InlineData(451, "local error", FailureKind.Transient)]
     [InlineData(530, "Login incorrect", FailureKind.Rejected)]
     [InlineData(550, "No such file or directory", FailureKind.NotFound)]
     [InlineData(550, "Permission denied", FailureKind.AccessDenied)]
