@@ -95,6 +95,8 @@ public sealed class FtpServer : IDisposable
             }
             catch (SocketException)
             {
+                // A free port can be taken again before the server binds it; then pick another.
+                if (port is null && process.HasExited) return Start(tls, null, root);
                 Thread.Sleep(100);
             }
         }

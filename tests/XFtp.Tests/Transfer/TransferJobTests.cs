@@ -160,8 +160,7 @@ public sealed class TransferJobTests : IDisposable
         var retry = new RetryPolicy { InitialDelay = TimeSpan.FromMilliseconds(100), MaxDelay = TimeSpan.FromMilliseconds(200), MaxAttempts = 50 };
         var run = RunAsync([Down("/late.txt", Local("late.txt"))], retry: retry);
         await Task.Delay(700);
-        using var restarted = FtpServer.Start(port: _server.Port, root: Directory.CreateTempSubdirectory().FullName);
-        File.Copy(_server.PathOf("late.txt"), restarted.PathOf("late.txt"));
+        using var restarted = FtpServer.Start(port: _server.Port, root: _server.Root);
         var (result, items) = await run;
 
         Assert.True(result.IsSuccess);
