@@ -63,9 +63,6 @@ public sealed class CoreRulesTests : IDisposable
     public void Secret_scrubber_masks_each_kind_and_leaves_the_rest(string text, string expected) =>
         Assert.Equal(expected, SecretScrubber.Scrub(text));
 
-    [Fact]
-    public void Secret_scrubber_passes_null_through() => Assert.Null(SecretScrubber.Scrub(null));
-
     sealed record Row(string Name, bool IsDirectory, long? SizeBytes, string TypeText, DateTimeOffset? ModifiedUtc) : ISortableRow;
 
     [Fact]

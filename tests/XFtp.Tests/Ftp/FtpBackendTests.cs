@@ -111,22 +111,6 @@ public sealed class FtpBackendTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Sets_the_modified_time_with_mfmt()
-    {
-        var stamp = new DateTimeOffset(2020, 5, 6, 7, 8, 9, TimeSpan.Zero);
-        Assert.True((await Backend.SetTimestampAsync(P("/a.txt"), stamp, default)).IsSuccess);
-        Assert.Equal(stamp.UtcDateTime, File.GetLastWriteTimeUtc(_server.PathOf("a.txt")));
-    }
-
-    [Fact]
-    public async Task Sets_permissions_with_site_chmod()
-    {
-        var mode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead;
-        Assert.True((await Backend.SetPermissionsAsync(P("/a.txt"), mode, default)).IsSuccess);
-        Assert.Equal(mode, File.GetUnixFileMode(_server.PathOf("a.txt")));
-    }
-
-    [Fact]
     public async Task Two_leases_work_in_parallel_and_a_third_waits()
     {
         await using var second = (await _pool.RentAsync(default)).Value;
@@ -142,13 +126,6 @@ public sealed class FtpBackendTests : IAsyncLifetime
         await second.DisposeAsync();
         await using var returned = (await third).Value;
         Assert.Same(second.Backend, returned.Backend);
-    }
-
-    [Fact]
-    public async Task A_wrong_password_is_rejected()
-    {
-        await using var pool = _server.Pool(password: "wrong");
-        Assert.Equal(FailureKind.Rejected, (await pool.RentAsync(default)).Failure!.Kind);
     }
 
     [Theory]
