@@ -76,11 +76,16 @@ public static class TransferPipeline
                 try
                 {
                     // Rate limiting is done by the remote side only: a disk source charges the
-                    // budget here before writing, and a remote source charges it in the producer.
+                    // budget here and writes each granted part, and a remote source charges it in
+                    // the producer.
                     if (sourceIsDisk)
                     {
-                        await rate.AcquireAsync(chunk.Length, token).ConfigureAwait(false);
-                        await destination.WriteAsync(chunk.Memory, token).ConfigureAwait(false);
+                        for (int written = 0; written < chunk.Length;)
+                        {
+                            int granted = await rate.AcquireAsync(chunk.Length - written, token).ConfigureAwait(false);
+                            await destination.WriteAsync(chunk.Memory.Slice(written, granted), token).ConfigureAwait(false);
+                            written += granted;
+                        }
                     }
                     else
                     {

@@ -203,15 +203,20 @@ public sealed class TransferJobTests : IDisposable
         Assert.Equal(TransferState.Completed, Assert.Single(items).State);
     }
 
-    [Fact]
-    public async Task The_speed_limit_slows_a_transfer()
+    [Theory]
+    [InlineData(TransferDirection.Download)]
+    [InlineData(TransferDirection.Upload)]
+    public async Task The_speed_limit_slows_a_transfer(TransferDirection direction)
     {
         File.WriteAllBytes(_server.PathOf("timed.bin"), Bytes(3_000_000));
+        File.WriteAllBytes(Local("timed.bin"), Bytes(3_000_000));
+        TransferRequest Timed(string name) =>
+            direction == TransferDirection.Download ? Down("/timed.bin", Local(name)) : Up(Local("timed.bin"), "/" + name);
         var clock = Stopwatch.StartNew();
-        await RunAsync([Down("/timed.bin", Local("free.bin"))]);
+        await RunAsync([Timed("free.bin")]);
         var unlimited = clock.Elapsed;
         clock.Restart();
-        var (result, _) = await RunAsync([Down("/timed.bin", Local("limited.bin"))], new RateLimiter(1_000_000));
+        var (result, _) = await RunAsync([Timed("limited.bin")], new RateLimiter(1_000_000));
         var limited = clock.Elapsed;
 
         Assert.True(result.IsSuccess);
