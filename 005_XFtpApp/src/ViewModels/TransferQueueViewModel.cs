@@ -490,7 +490,9 @@ public sealed class TransferQueueViewModel : ObservableBase
         Failed.Clear();
         Finished.Clear();
 
-        foreach (TransferSnapshot snapshot in _queue.Snapshot())
+        // Rows follow the run order: higher priority first, then arrival (the sort is stable), as
+        // TransferQueue.TryStartNext picks them.
+        foreach (TransferSnapshot snapshot in _queue.Snapshot().OrderByDescending(s => s.Priority))
         {
             var row = new QueueRowViewModel(snapshot);
             // This relies on the enum order: every state below Completed counts as still pending,

@@ -166,6 +166,9 @@ public sealed class ShellViewModelTests : IAsyncLifetime
             In("local"), _shell.BuildFilter(), OverwriteRule.Overwrite, default);
         _shell.Queue.EnqueueRecursiveUpload([outbox], _shell.RemotePathText, _shell.BuildFilter(), OverwriteRule.Overwrite);
         Assert.Equal(5, _shell.Queue.Pending.Count);
+        var last = _shell.Queue.Pending[4].Id;
+        _shell.Queue.Nudge(last, 1);
+        Assert.Equal(last, _shell.Queue.Pending[0].Id);
         _shell.StartQueue();
         await Eventually(() => _shell.Queue.StatusText.StartsWith("완료 5"));
 
