@@ -16,7 +16,7 @@ public sealed class FtpBackendPool : IBackendPool
     readonly SemaphoreSlim _slots;
     readonly Lock _gate = new();
     readonly Stack<FtpBackend> _idle = new();
-    readonly List<FtpBackend> _all = new();
+    bool _disposed;
 
     public FtpBackendPool(FtpConnectionSettings settings, IFtpTransportFactory factory, int maxConcurrency,
         Func<ITimeline> timeline)
@@ -54,7 +54,6 @@ public sealed class FtpBackendPool : IBackendPool
             _slots.Release();
             return opened.ToFailure<Lease>();
         }
-        using (_gate.EnterScope()) _all.Add(opened.Value);
         return Result<Lease>.Ok(new Lease(this, opened.Value));
     }
 
@@ -91,29 +90,29 @@ public sealed class FtpBackendPool : IBackendPool
     async ValueTask ReturnAsync(FtpBackend backend)
     {
         // A cancelled transfer closes its connection, and a failed read or write leaves it dead:
-        // such a connection is dropped, so the next rent opens a new one.
-        if (backend.IsConnected)
+        // such a connection is dropped, so the next rent opens a new one. A disposed pool closes
+        // each connection as its lease comes back.
+        bool keep;
+        using (_gate.EnterScope())
         {
-            using (_gate.EnterScope()) _idle.Push(backend);
+            keep = backend.IsConnected && !_disposed;
+            if (keep) _idle.Push(backend);
         }
-        else
-        {
-            using (_gate.EnterScope()) _all.Remove(backend);
-            await backend.DisposeAsync().ConfigureAwait(false);
-        }
+        if (!keep) await backend.DisposeAsync().ConfigureAwait(false);
         _slots.Release();
     }
 
+    /// <summary>노는 연결은 바로 닫고, 빌려 준 연결은 돌아올 때 닫는다 — 돌고 있는 명령 밑에서 닫지 않는다.</summary>
     public async ValueTask DisposeAsync()
     {
-        FtpBackend[] all;
+        FtpBackend[] idle;
         using (_gate.EnterScope())
         {
-            all = _all.ToArray();
-            _all.Clear();
+            _disposed = true;
+            idle = _idle.ToArray();
             _idle.Clear();
         }
-        foreach (var backend in all)
+        foreach (var backend in idle)
             await backend.DisposeAsync().ConfigureAwait(false);
     }
 

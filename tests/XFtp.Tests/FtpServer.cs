@@ -127,6 +127,11 @@ public sealed class FtpServer : IDisposable
 
     public string PathOf(string relative) => Path.Combine(Root, relative);
 
+    /// <summary>Control connections the server holds open now, read from the kernel's TCP table.</summary>
+    public int OpenConnections() => File.ReadLines("/proc/net/tcp").Skip(1)
+        .Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        .Count(fields => fields[1].EndsWith($":{Port:X4}") && fields[3] == "01");
+
     /// <summary>Stops the server but keeps the folder, so a later Start can serve it again.</summary>
     public void Stop()
     {

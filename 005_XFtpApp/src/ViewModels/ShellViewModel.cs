@@ -312,6 +312,7 @@ public sealed class ShellViewModel : ObservableBase
 
         RemoteEntries.Clear();
         RemotePathText = string.Empty;
+        RemoteSummary = string.Empty;
 
         ConnectionSummary = string.Empty;
         StatusText = "연결되지 않음";

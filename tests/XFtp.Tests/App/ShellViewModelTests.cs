@@ -233,6 +233,29 @@ public sealed class ShellViewModelTests : IAsyncLifetime
         Assert.Empty(_shell.Compare.Rows);
         Assert.Empty(_shell.RemoteTree.Roots);
         Assert.Equal(string.Empty, _shell.RemotePathText);
+        Assert.Equal(string.Empty, _shell.RemoteSummary);
+    }
+
+    [Fact]
+    public async Task Disconnecting_under_a_running_listing_or_download_closes_the_connections_without_an_exception()
+    {
+        await ConnectAsync();
+        using var cancel = new CancellationTokenSource();
+        var listing = _shell.NavigateRemoteAsync("/pub/docs", cancel.Token);
+        await cancel.CancelAsync();
+        await _shell.DisconnectAsync();
+        await listing;
+        await Eventually(() => _server.OpenConnections() == 0);
+
+        File.WriteAllBytes(_server.PathOf("pub/slow.bin"), new byte[1_500_000]);
+        await ConnectAsync();
+        _shell.Queue.SpeedLimitBytesPerSecond = 1_000_000;
+        _shell.Queue.EnqueueDownload([RemoteRow("slow.bin")], In("local"), OverwriteRule.Overwrite);
+        _shell.StartQueue();
+        await Eventually(() => _shell.Queue.Pending.Any(r => r.StateText == "Running"));
+        await _shell.DisconnectAsync();
+        await Eventually(() => _shell.Queue.StatusText.StartsWith("완료 1"));
+        await Eventually(() => _server.OpenConnections() == 0);
     }
 
     [Fact]
