@@ -79,6 +79,9 @@ public sealed partial class SessionView : UserControl
         }
     }
 
+    // The bookmarks box shows the bookmarks of the site chosen in the site box.
+    private void OnSiteChosen(object sender, SelectionChangedEventArgs e) => RefreshBookmarks();
+
     private void RefreshBookmarks()
     {
         Shell.Bookmarks.Show(SiteBox.SelectedItem as SiteProfile);
