@@ -241,11 +241,11 @@ public sealed partial class MainWindow : Window
         // in the control.
         QuickPassword.Password = string.Empty;
         var view = AddSession();
+        // The new tab's first load of its sites would clear a profile added before it ends.
+        await view.SitesLoaded;
         view.Shell.Sites.Add(profile);
-        await view.Shell.ConnectAsync(profile, password, CancellationToken.None);
-        // The tab is renamed after the connect attempt finishes so the header shows the session's
-        // new title.
-        RenameTab(view);
+        // The session renames its tab after the connect attempt, through TitleChanged.
+        await view.ConnectAsync(profile, password);
     }
 
     private SessionView AddSession()

@@ -43,6 +43,9 @@ public sealed partial class SessionView : UserControl
 
     public string TabTitle { get; private set; } = "새 연결";
 
+    /// <summary>The tab's first load of its sites; a caller that adds a site waits for it first.</summary>
+    public Task SitesLoaded { get; private set; } = Task.CompletedTask;
+
     public ShellViewModel Shell { get; }
 
     /// <summary>창이 닫힐 때 진행 중인 작업을 멈추고 연결을 닫는다.</summary>
@@ -59,7 +62,8 @@ public sealed partial class SessionView : UserControl
     {
         // Sites load before the bookmarks refresh because the bookmarks come from the selected
         // site.
-        await Shell.LoadSitesAsync(_lifetime.Token);
+        SitesLoaded = Shell.LoadSitesAsync(_lifetime.Token);
+        await SitesLoaded;
         await Shell.LocalTree.RebuildAsync(_lifetime.Token);
         await Shell.RefreshLocalAsync(_lifetime.Token);
         RefreshBookmarks();
@@ -77,6 +81,12 @@ public sealed partial class SessionView : UserControl
         // not stay on screen.
         var password = PasswordBox.Password.Length > 0 ? PasswordBox.Password : null;
         PasswordBox.Password = string.Empty;
+        await ConnectAsync(site, password);
+    }
+
+    /// <summary>사이트에 접속하고 탭 제목을 그 이름으로 바꾼다 — 연결 단추와 빠른 연결이 함께 쓴다.</summary>
+    public async Task ConnectAsync(SiteProfile site, string? password)
+    {
         await Shell.ConnectAsync(site, password, _lifetime.Token);
         // The tab title changes only after ConnectAsync returns, and listeners hear about it
         // through TitleChanged.
