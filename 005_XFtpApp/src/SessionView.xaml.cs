@@ -30,6 +30,8 @@ public sealed partial class SessionView : UserControl
         InitializeComponent();
         StartupLog.Mark("SessionView.xaml 읽음");
         Results.Attach(Shell, _lifetime.Token);
+        // A first-seen server certificate is asked about through this tab's prompts.
+        Shell.Confirm = (title, message) => Ask.ConfirmAsync(title, message);
         StartupLog.Mark("아래쪽 판 붙임");
 
         ShowTreesByDefault();

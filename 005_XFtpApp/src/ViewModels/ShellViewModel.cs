@@ -23,6 +23,8 @@ public sealed class ShellViewModel : ObservableBase
     private readonly ICertificateTrust _trust;
     private FtpBackendPool? _pool;
     private SiteProfile? _connectedSite;
+    /// <summary>The identity the trust judged Unknown during the current connect attempt.</summary>
+    private ServerIdentity? _unknownIdentity;
     private bool _isBusy;
     private string _statusText = "연결되지 않음";
     private string _connectionSummary = string.Empty;
@@ -57,6 +59,9 @@ public sealed class ShellViewModel : ObservableBase
 
     /// <summary>연결 때마다 새로 만든다 — 종료도 Queue가 아니라 여기서 멈춘다.</summary>
     public XFtp.Abstractions.IBackendPool? Pool => _pool;
+
+    /// <summary>사용자에게 예·아니오를 묻는다(제목, 본문) — 화면이 UserPrompts로 채운다. 비어 있으면 묻지 않는다.</summary>
+    public Func<string, string, Task<bool>>? Confirm { get; set; }
 
     /// <summary>비우기를 수행할 사이트다.</summary>
     public string? ConnectedSiteId => _connectedSite?.Id;
@@ -233,7 +238,17 @@ public sealed class ShellViewModel : ObservableBase
                 settings, factory, site.MaxConcurrentTransfers, () => timeline);
 
             // 목록 읽기나 전송을 여기서 시작하지 않는다(컨트랙트) — 임대해 보는 것도 능력을 묻기 위해서일 뿐이다.
+            _unknownIdentity = null;
             var opened = await pool.OpenAsync(ct);
+            // A first-seen certificate fails inside the handshake on a pool thread; the user is
+            // asked here, on the caller's thread, and a yes remembers it and tries once more.
+            if (opened.IsFailure && _unknownIdentity is { } identity && Confirm is { } confirm
+                && await confirm("처음 보는 서버 인증서",
+                    $"{identity.Host}:{identity.Port} 의 인증서를 처음 본다.\nSHA-256 지문: {identity.Sha256Fingerprint}\n\n이 인증서를 믿고 기억할까?"))
+            {
+                await _trust.RememberAsync(identity, ct);
+                opened = await pool.OpenAsync(ct);
+            }
             if (opened.IsFailure)
             {
                 // The pool is not stored in _pool until the open succeeds, so a failed attempt
@@ -388,7 +403,7 @@ public sealed class ShellViewModel : ObservableBase
             Tls = new FtpTlsOptions
             {
                 Mode = mode,
-                Trust = _trust,
+                Trust = new UnknownIdentityCatcher(this),
             },
 
             User = site.User,
@@ -814,4 +829,21 @@ public sealed class ShellViewModel : ObservableBase
 
     private void Info(string text) => Log.Info(text);
     private void Warn(Failure failure) => Log.Warn(failure);
+
+    /// <summary>Passes every verdict of the shell's trust through and keeps the identity it judged Unknown.</summary>
+    private sealed class UnknownIdentityCatcher(ShellViewModel shell) : ICertificateTrust
+    {
+        public async ValueTask<TrustVerdict> EvaluateAsync(ServerIdentity identity, CancellationToken ct)
+        {
+            var verdict = await shell._trust.EvaluateAsync(identity, ct).ConfigureAwait(false);
+            if (verdict == TrustVerdict.Unknown)
+            {
+                shell._unknownIdentity = identity;
+            }
+            return verdict;
+        }
+
+        public ValueTask RememberAsync(ServerIdentity identity, CancellationToken ct) =>
+            shell._trust.RememberAsync(identity, ct);
+    }
 }
