@@ -196,8 +196,8 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
             return reply.ToFailure<byte[]>();
         }
         // 226 and 250 are accepted along with the preliminary 125 and 150, so a server that
-        // finishes the transfer in its first reply is still read. Any other code closes the unused
-        // data channel before failing.
+        // finishes the transfer in its first reply is still read, and that reply is the final one.
+        // Any other code closes the unused data channel before failing.
         if (reply.Value.Code is not (125 or 150 or 226 or 250))
         {
             await channel.Value.DisposeAsync().ConfigureAwait(false);
@@ -208,7 +208,8 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
 
         // No lease is passed here because the lease belongs to the caller, ListAsync. This method
         // must only run while the wire lock is held.
-        await using var stream = new FtpDataStream(channel.Value, _control, ct, null);
+        await using var stream = new FtpDataStream(channel.Value, _control, ct, null,
+            reply.Value.Code is 226 or 250 ? reply.Value : null);
         using var buffer = new MemoryStream();
 
         // 끝까지 읽는 과정의 실패(데이터 연결이 도중에 끊김)도 결과로 돌려준다.

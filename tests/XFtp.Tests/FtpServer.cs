@@ -60,13 +60,19 @@ public sealed class FtpServer : IDisposable
         return port;
     }
 
-    public static FtpServer Start(FtpTlsMode tls = FtpTlsMode.None, int? port = null, string? root = null)
+    /// <param name="script">A Python script run instead of plain pyftpdlib, given the port and the folder.</param>
+    public static FtpServer Start(FtpTlsMode tls = FtpTlsMode.None, int? port = null, string? root = null, string? script = null)
     {
         root ??= Directory.CreateTempSubdirectory("xftp-ftp-").FullName;
         var chosen = port ?? FreePort();
         var start = new ProcessStartInfo("/usr/bin/python3") { RedirectStandardError = true, RedirectStandardOutput = true };
         string? fingerprint = null;
-        if (tls == FtpTlsMode.None)
+        if (script is not null)
+        {
+            foreach (var arg in new[] { "-c", script, chosen.ToString(), root })
+                start.ArgumentList.Add(arg);
+        }
+        else if (tls == FtpTlsMode.None)
         {
             foreach (var arg in new[] { "-m", "pyftpdlib", "-i", "127.0.0.1", "-p", chosen.ToString(), "-d", root, "-u", User, "-P", Password, "-w" })
                 start.ArgumentList.Add(arg);
@@ -96,7 +102,7 @@ public sealed class FtpServer : IDisposable
             catch (SocketException)
             {
                 // A free port can be taken again before the server binds it; then pick another.
-                if (port is null && process.HasExited) return Start(tls, null, root);
+                if (port is null && process.HasExited) return Start(tls, null, root, script);
                 Thread.Sleep(100);
             }
         }

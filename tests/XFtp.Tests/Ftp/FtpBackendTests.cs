@@ -58,6 +58,32 @@ public sealed class FtpBackendTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Lists_when_the_server_answers_with_the_final_reply_alone()
+    {
+        const string finalOnly = """
+            import sys
+            from pyftpdlib.authorizers import DummyAuthorizer
+            from pyftpdlib.handlers import FTPHandler
+            from pyftpdlib.servers import FTPServer
+            class Handler(FTPHandler):
+                def respond(self, resp, logfun=None):
+                    if not resp.startswith(("125", "150")):
+                        super().respond(resp)
+            authorizer = DummyAuthorizer()
+            authorizer.add_user("user", "pass", sys.argv[2], perm="elradfmwMT")
+            Handler.authorizer = authorizer
+            FTPServer(("127.0.0.1", int(sys.argv[1])), Handler).serve_forever()
+            """;
+        using var server = FtpServer.Start(script: finalOnly);
+        File.WriteAllText(server.PathOf("a.txt"), "hello");
+        await using var pool = server.Pool();
+        await using var lease = (await pool.RentAsync(default)).Value;
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        Assert.Equal("a.txt", Assert.Single((await lease.Backend.ListAsync(RemotePath.Root, timeout.Token)).Value).Path.Name);
+        Assert.True((await lease.Backend.CreateDirectoryAsync(P("/next"), timeout.Token)).IsSuccess);
+    }
+
+    [Fact]
     public async Task Stat_finds_a_file_and_reports_a_missing_one()
     {
         Assert.Equal(5, (await Backend.StatAsync(P("/a.txt"), default)).Value.Size);
