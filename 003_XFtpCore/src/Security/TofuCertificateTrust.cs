@@ -117,14 +117,15 @@ public sealed class TofuCertificateTrust : ICertificateTrust
             {
                 return;
             }
-            // Set before reading, so a failed read is not retried and the store stays with
-            // whatever entries were parsed.
-            _loaded = true;
             if (!File.Exists(_storePath))
             {
+                _loaded = true;
                 return;
             }
             var lines = await File.ReadAllLinesAsync(_storePath, Encoding.UTF8, ct).ConfigureAwait(false);
+            // Set only once the file is read, so a cancelled or failed read is tried again rather
+            // than leaving an empty store for the next save to write over the file.
+            _loaded = true;
             foreach (var line in lines)
             {
                 var span = line.AsSpan().Trim();

@@ -50,6 +50,14 @@ public sealed class CoreRulesTests : IDisposable
         Assert.Equal(TrustVerdict.Unknown, await reread.EvaluateAsync(first with { Port = 990 }, default));
         await reread.ForgetAsync("example.org", 21, default);
         Assert.Equal(TrustVerdict.Unknown, await new TofuCertificateTrust(path).EvaluateAsync(first, default));
+
+        // A first load that fails is tried again, so the next save keeps what the file held.
+        await new TofuCertificateTrust(path).RememberAsync(first, default);
+        var late = new TofuCertificateTrust(path);
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await Assert.ThrowsAsync<IOException>(() => late.EvaluateAsync(first, default).AsTask());
+        await late.RememberAsync(first with { Port = 990 }, default);
+        Assert.Equal(TrustVerdict.Trusted, await new TofuCertificateTrust(path).EvaluateAsync(first, default));
     }
 
     [Theory]
