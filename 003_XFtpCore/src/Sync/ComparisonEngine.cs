@@ -108,8 +108,8 @@ public sealed class ComparisonEngine
                 ? row(ComparisonVerdict.Same, $"크기가 같고({remoteSize}바이트) 서버가 시각을 알려 주지 않는다")
                 : row(ComparisonVerdict.DiffersUndecidable, string.Create(CultureInfo.InvariantCulture, $"크기가 다르지만(로컬 {local.Size}, 원격 {remoteSize}) 서버가 시각을 알려 주지 않아 어느 쪽이 새것인지 모른다"));
         }
-        // 서버 시간대 오프셋이 정해져 있으면 원격 시각을 그만큼 보정한다.
-        var remoteModifiedUtc = _options.ServerTimeZoneOffset is { } serverOffset
+        // 서버 시간대 오프셋이 정해져 있으면 시간대를 모르는 원격 시각만 그만큼 보정한다.
+        var remoteModifiedUtc = _options.ServerTimeZoneOffset is { } serverOffset && !remote.ModifiedTimeZoneKnown
             ? remoteModifiedUtcRaw - serverOffset
             : remoteModifiedUtcRaw;
 

@@ -43,6 +43,7 @@ public class ComparisonTests
         Assert.Contains("시간대", row.Reason);
         var offset = new ComparisonOptions { ServerTimeZoneOffset = TimeSpan.FromHours(1) };
         Assert.Equal(ComparisonVerdict.Same, One(L("a"), R("a", seconds: 3600, zoneKnown: false), offset).Verdict);
+        Assert.Equal(ComparisonVerdict.Same, One(L("a"), R("a"), offset).Verdict);
     }
 
     [Fact]
