@@ -119,7 +119,7 @@ public sealed partial class ResultsPanel : UserControl
             return;
         }
 
-        await _shell.Queue.LoadAsync(_shell.QueueStorePath, _lifetime);
+        await _shell.Queue.LoadAsync(_shell.QueueStorePath, _shell.ConnectedSiteId, _lifetime);
     }
 
     private void OnSpeedChanged(NumberBox sender, NumberBoxValueChangedEventArgs args)

@@ -43,11 +43,13 @@ public sealed class TransferQueueStore
     public TransferQueueStore(string path) => _path = path;
 
     /// <summary>
-    /// 현재 작업 목록을 써낸다. 끝났거나 건너뛰었거나 취소된 작업은 뺀다.
+    /// 현재 작업 목록을 써낸다. 끝났거나 건너뛰었거나 취소된 작업은 뺀다. 다른 사이트의 항목은 그대로 둔다.
     /// </summary>
     public async ValueTask<Result> SaveAsync(TransferQueue queue, string siteId, CancellationToken ct)
     {
-        List<PersistedTransfer> keep = new();
+        // Only this site's entries are replaced; a file that cannot be read is written anew.
+        Result<IReadOnlyList<PersistedTransfer>> saved = await LoadAsync(ct).ConfigureAwait(false);
+        List<PersistedTransfer> keep = saved.IsSuccess ? saved.Value.Where(item => item.SiteId != siteId).ToList() : new();
         // Snapshot copies the entries under the queue lock, so the save does not block the queue
         // while it writes.
         foreach (TransferSnapshot entry in queue.Snapshot())

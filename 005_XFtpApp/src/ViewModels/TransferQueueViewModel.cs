@@ -411,9 +411,10 @@ public sealed class TransferQueueViewModel : ObservableBase
     }
 
     /// <summary>
-    /// 큐 파일을 읽어 지금 큐에 되살린다. 되살리지 못한 항목은 경고로 남긴다.
+    /// 큐 파일을 읽어 지금 큐에 되살린다. 사이트 <paramref name="siteId"/> 의 항목만 (null 이면 모두).
+    /// 되살리지 못한 항목은 경고로 남긴다.
     /// </summary>
-    public async Task LoadAsync(string path, CancellationToken ct)
+    public async Task LoadAsync(string path, string? siteId, CancellationToken ct)
     {
         var store = new TransferQueueStore(path);
         Result<IReadOnlyList<PersistedTransfer>> loaded = await store.LoadAsync(ct);
@@ -423,16 +424,18 @@ public sealed class TransferQueueViewModel : ObservableBase
             return;
         }
 
+        // The file keeps every site's entries, so only the connected site's are restored.
+        IReadOnlyList<PersistedTransfer> items = siteId is null ? loaded.Value : [.. loaded.Value.Where(item => item.SiteId == siteId)];
         // Restore keeps going past bad entries, so the logged count can exceed the number actually
         // restored by issues.Count.
-        IReadOnlyList<Failure> issues = TransferQueueStore.Restore(_queue, loaded.Value);
+        IReadOnlyList<Failure> issues = TransferQueueStore.Restore(_queue, items);
         foreach (Failure issue in issues)
         {
             _log.Warn(issue);
         }
 
         RefreshQueueViews();
-        _log.Info($"큐를 읽었다: {loaded.Value.Count}개 (쓸 수 없는 항목 {issues.Count}개)");
+        _log.Info($"큐를 읽었다: {items.Count}개 (쓸 수 없는 항목 {issues.Count}개)");
     }
 
     /// <summary>실패한 줄을 모두 대기로 돌린다.</summary>

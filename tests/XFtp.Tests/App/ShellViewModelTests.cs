@@ -187,11 +187,18 @@ public sealed class ShellViewModelTests : IAsyncLifetime
         await _shell.RefreshLocalAsync(default);
         _shell.Queue.EnqueueUpload(_shell.LocalEntries.Where(r => r.Name == "send.txt"), "/pub", OverwriteRule.Skip);
         await _shell.Queue.SaveAsync(_shell.QueueStorePath, _shell.ConnectedSiteId, default);
+        // Another site's queue saved later to the same file keeps this site's entries.
+        var other = new TransferQueue();
+        other.Enqueue(new TransferRequest { Remote = RemotePath.Parse("/x"), LocalPath = In("x"), Direction = TransferDirection.Download });
+        await new TransferQueueStore(_shell.QueueStorePath).SaveAsync(other, "other", default);
 
         var next = NewShell();
-        await next.Queue.LoadAsync(next.QueueStorePath, default);
+        await next.LoadSitesAsync(default);
+        await next.ConnectAsync(next.Sites[0], FtpServer.Password, default);
+        await next.Queue.LoadAsync(next.QueueStorePath, next.ConnectedSiteId, default);
         var row = Assert.Single(next.Queue.Pending);
         Assert.Equal(("/pub/send.txt", In("local/send.txt")), (row.Remote, row.Local));
+        await next.DisconnectAsync();
     }
 
     [Fact]
