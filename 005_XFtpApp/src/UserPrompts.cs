@@ -167,7 +167,8 @@ public sealed class UserPrompts
             Id = existing?.Id ?? Guid.NewGuid().ToString("N"),
             Name = name.Text.Trim(),
             Host = host.Text.Trim(),
-            Port = (int)port.Value,
+            // A cleared box reports NaN; the port the form opened with stays.
+            Port = double.IsNaN(port.Value) ? existing?.Port ?? 21 : (int)port.Value,
             Protocol = protocol.SelectedItem is SiteProtocol picked ? picked : SiteProtocol.FtpsExplicit,
             User = user.Text.Trim(),
             EncodingName = encoding.Text.Trim() is { Length: > 0 } enc ? enc : null,
