@@ -202,6 +202,7 @@ public sealed class ShellViewModel : ObservableBase
 
         IsBusy = true;
         StatusText = $"{site.Name} 에 접속 중…";
+        FtpBackendPool? pool = null;
 
         try
         {
@@ -234,7 +235,7 @@ public sealed class ShellViewModel : ObservableBase
             var timeline = XFtp.Core.Diag.TransferTimeline.Start($"{site.Name} 접속");
 
             // 접속만 해 두면 나중에 연결 하나로만 전송해, 동시 연결 수를 정한 의미가 사라진다.
-            var pool = new FtpBackendPool(
+            pool = new FtpBackendPool(
                 settings, factory, site.MaxConcurrentTransfers, () => timeline);
 
             // 목록 읽기나 전송을 여기서 시작하지 않는다(컨트랙트) — 임대해 보는 것도 능력을 묻기 위해서일 뿐이다.
@@ -251,9 +252,6 @@ public sealed class ShellViewModel : ObservableBase
             }
             if (opened.IsFailure)
             {
-                // The pool is not stored in _pool until the open succeeds, so a failed attempt
-                // must dispose it here or its resources would outlive the call.
-                await pool.DisposeAsync();
                 Warn(opened.Failure);
                 StatusText = "접속 실패";
                 return;
@@ -305,6 +303,12 @@ public sealed class ShellViewModel : ObservableBase
         }
         finally
         {
+            // The pool is not stored in _pool until the open succeeds, so a failed, cancelled or
+            // thrown attempt disposes it here or its resources would outlive the call.
+            if (pool is not null && pool != _pool)
+            {
+                await pool.DisposeAsync();
+            }
             IsBusy = false;
         }
     }
