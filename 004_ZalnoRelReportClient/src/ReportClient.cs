@@ -85,7 +85,10 @@ public sealed class ReportClient : IDisposable
         // Returns once headers arrive; the body is read below.
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         var error = response.IsSuccessStatusCode ? null : await response.Content.ReadAsStringAsync(cancellationToken);
-        response.EnsureSuccessStatusCode();
+        if (error is not null)
+        {
+            throw new HttpRequestException($"{(int)response.StatusCode} {response.ReasonPhrase}: {error}", null, response.StatusCode);
+        }
         var receipt = await response.Content.ReadFromJsonAsync<Receipt>(cancellationToken)
                       ?? throw new InvalidDataException(error ?? "서버 응답이 비어 있습니다.");
 
@@ -130,7 +133,16 @@ public sealed class ReportClient : IDisposable
                 bufferSize: 64 * 1024,
                 FileOptions.SequentialScan | FileOptions.Asynchronous);
             var header = new byte[6];
-            var read = await raw.ReadAsync(header, cancellationToken);
+            int read;
+            try
+            {
+                read = await raw.ReadAsync(header, cancellationToken);
+            }
+            catch
+            {
+                await raw.DisposeAsync();
+                throw;
+            }
             // Rewind so the checked header bytes are uploaded too.
             raw.Position = 0;
             if (read != 6 || !header.AsSpan().SequenceEqual("XLOGB\u0001"u8))
