@@ -99,8 +99,8 @@ public sealed partial class ResultsPanel : UserControl
     }
 
     /// <summary>
-    /// async void: an exception thrown by SaveAsync, including cancellation through _lifetime, is
-    /// not caught here.
+    /// async void: file failures come back as log entries, and cancellation through _lifetime (the
+    /// tab closing) is caught here so it cannot escape the handler.
     /// </summary>
     private async void OnSaveQueue(object sender, RoutedEventArgs e)
     {
@@ -109,7 +109,13 @@ public sealed partial class ResultsPanel : UserControl
             return;
         }
 
-        await _shell.Queue.SaveAsync(_shell.QueueStorePath, _shell.ConnectedSiteId, _lifetime);
+        try
+        {
+            await _shell.Queue.SaveAsync(_shell.QueueStorePath, _shell.ConnectedSiteId, _lifetime);
+        }
+        catch (OperationCanceledException)
+        {
+        }
     }
 
     private async void OnLoadQueue(object sender, RoutedEventArgs e)
@@ -119,7 +125,13 @@ public sealed partial class ResultsPanel : UserControl
             return;
         }
 
-        await _shell.Queue.LoadAsync(_shell.QueueStorePath, _shell.ConnectedSiteId, _lifetime);
+        try
+        {
+            await _shell.Queue.LoadAsync(_shell.QueueStorePath, _shell.ConnectedSiteId, _lifetime);
+        }
+        catch (OperationCanceledException)
+        {
+        }
     }
 
     private void OnSpeedChanged(NumberBox sender, NumberBoxValueChangedEventArgs args)
