@@ -456,8 +456,7 @@ public sealed class TransferQueueViewModel : ObservableBase
         try
         {
             // The loop ends once the queue has no pending work, even if the runner is still
-            // finishing, so the final refresh below can come before the runner's last state
-            // change.
+            // finishing; the runner is awaited below before the final refresh.
             while (!ct.IsCancellationRequested && _queue.HasPendingWork)
             {
                 RefreshQueueViews();
@@ -467,6 +466,12 @@ public sealed class TransferQueueViewModel : ObservableBase
         catch (OperationCanceledException)
         {
             // 사용자가 멈춘 것은 정상 종료로 본다.
+        }
+
+        // WhenAny waits for the runner without throwing, however it ends.
+        if (_queueRunner is { } runner)
+        {
+            await Task.WhenAny(runner).ConfigureAwait(true);
         }
 
         RefreshQueueViews();
