@@ -492,9 +492,9 @@ public sealed class FileTransferEngine
         var existing = await backend.StatAsync(request.Remote, ct).ConfigureAwait(false);
         if (existing.IsFailure)
         {
-            // Any stat failure, not only a missing file, is taken as "nothing there" and the
-            // upload goes ahead.
-            return null;
+            // Only a missing file means "nothing there" and lets the upload go ahead; any other
+            // stat failure ends it, so the rule is never passed over.
+            return existing.Failure.Kind == FailureKind.NotFound ? null : existing.ToFailure<TransferOutcome>();
         }
 
         return request.Overwrite == OverwriteRule.Skip
