@@ -394,6 +394,7 @@ public sealed class ShellViewModel : ObservableBase
             encoding = int.TryParse(encodingName, System.Globalization.NumberStyles.None,
                         System.Globalization.CultureInfo.InvariantCulture, out var codePage)
                 ? System.Text.CodePagesEncodingProvider.Instance.GetEncoding(codePage)
+                    ?? System.Text.Encoding.GetEncoding(codePage)
                 : System.Text.Encoding.GetEncoding(encodingName);
         }
 
