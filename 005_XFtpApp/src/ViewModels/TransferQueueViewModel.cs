@@ -424,7 +424,8 @@ public sealed class TransferQueueViewModel : ObservableBase
             return;
         }
 
-        // The file keeps every site's entries, so only the connected site's are restored.
+        // The file keeps every site's entries, so only the connected site's are restored; with no
+        // site connected, every entry is.
         IReadOnlyList<PersistedTransfer> items = siteId is null ? loaded.Value : [.. loaded.Value.Where(item => item.SiteId == siteId)];
         // Restore keeps going past bad entries, so the logged count can exceed the number actually
         // restored by issues.Count.
