@@ -90,7 +90,7 @@ public sealed class ReportClient : IDisposable
             throw new HttpRequestException($"{(int)response.StatusCode} {response.ReasonPhrase}: {error}", null, response.StatusCode);
         }
         var receipt = await response.Content.ReadFromJsonAsync<Receipt>(cancellationToken)
-                      ?? throw new InvalidDataException(error ?? "서버 응답이 비어 있습니다.");
+                      ?? throw new InvalidDataException("서버 응답이 비어 있습니다.");
 
         return new ReportResult(receipt.ReportId, receipt.ReceivedAt);
     }
