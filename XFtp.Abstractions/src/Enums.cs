@@ -1,6 +1,6 @@
 namespace XFtp.Abstractions;
 
-// 항목 종류 [Initial]
+// 항목 종류
 public enum EntryKind
 {
     Unknown,
@@ -9,7 +9,7 @@ public enum EntryKind
     Symlink
 }
 
-// 재개(이어 받기)를 어디까지 지원하는지 [Initial]
+// 재개(이어 받기)를 어디까지 지원하는지
 public enum ResumeSupport
 {
     None,
@@ -23,7 +23,7 @@ public enum ResumeSupport
     ServerDependent
 }
 
-// 원격의 디렉터리 모델 [Initial]
+// 원격의 디렉터리 모델
 public enum DirectoryModel
 {
     // 서버에 실제 디렉터리가 있다.

@@ -1,6 +1,6 @@
 namespace XFtp.Abstractions;
 
-/// <summary>백엔드가 낸 실패. 예외가 아니라 값이다 — 실패는 수집되고 합쳐진다(SCN-multi-error-aggregation).</summary>
+/// <summary>백엔드가 낸 실패. 예외가 아니라 값이다 — 실패는 수집되고 합쳐진다.</summary>
 public sealed record Failure(FailureKind Kind, string Message, string? ServerResponse = null, Exception? Cause = null)
 {
     public bool IsTransient => Kind == FailureKind.Transient;
@@ -19,7 +19,7 @@ public sealed record Failure(FailureKind Kind, string Message, string? ServerRes
         ServerResponse is null ? $"{Kind}: {Message}" : $"{Kind}: {Message} [{ServerResponse}]";
 }
 
-// 실패 분류 [Initial]
+// 실패 분류
 public enum FailureKind
 {
     NotFound,

@@ -1,11 +1,11 @@
 namespace XFtp.Abstractions;
 
-// 원격 파일 시스템 백엔드 계약 [Initial]
+// 원격 파일 시스템 백엔드 계약
 
 public interface IFileSystemBackend : IAsyncDisposable
 {
-	BackendCapabilities Capabilities { get; } 
-													
+    BackendCapabilities Capabilities { get; }
+
     ValueTask<Result<IReadOnlyList<RemoteEntry>>> ListAsync(RemotePath directory, CancellationToken ct);
     ValueTask<Result<RemoteEntry>> StatAsync(RemotePath path, CancellationToken ct);
     /// <summary>

@@ -1,6 +1,6 @@
 namespace XFtp.Abstractions;
 
-// 목록, 혹은 자료 한 개짜리 조회에서 돌려받는 원격 항목 하나 [Initial]
+// 목록, 혹은 자료 한 개짜리 조회에서 돌려받는 원격 항목 하나
 public sealed record RemoteEntry
 {
     /// <summary>

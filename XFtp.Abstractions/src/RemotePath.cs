@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace XFtp.Abstractions;
 
-// 원격 경로 — 항상 `/` 구분, 정규화된 형태만 담는다. [Normative]
+// 원격 경로 — 항상 `/` 구분, 정규화된 형태만 담는다.
 public readonly partial struct RemotePath : IEquatable<RemotePath>
 {
 	// 루트 경로 `/`.
@@ -16,7 +16,7 @@ public readonly partial struct RemotePath : IEquatable<RemotePath>
     RemotePath(string value, ReadOnlyMemory<byte> rawBytes)
     {
         _value = value;
-		this._rawBytes = rawBytes;
+		_rawBytes = rawBytes;
 	}
     /// <summary>
     /// A default-constructed RemotePath has a null _value, so it reads as "/" and compares equal to
@@ -50,15 +50,13 @@ public readonly partial struct RemotePath : IEquatable<RemotePath>
 		get
         {
 			var value = Value;
-            									var slash = value.LastIndexOf('/');
+			var slash = value.LastIndexOf('/');
 			// "/a/b" gives "/a", and "/a" (slash at index 0) gives Root. The parent never keeps
 			// the raw bytes.
 			return slash > 0 ? new(value[..slash], default) : Root;
-		}	
+		}
 	}
-					
-					
-					
+
     /// <summary>
     /// 외부 입력(원격 목록 줄, 사용자 입력)을 정규화.
     /// </summary>
@@ -84,7 +82,7 @@ public readonly partial struct RemotePath : IEquatable<RemotePath>
 		}
 		// Failure is signalled only through the out message, so check it before trusting
 		// normalized.
-		var normalized =Normalize(text, out var failure);
+		var normalized = Normalize(text, out var failure);
 		if (failure is not null)
 		{
 			error = failure;
@@ -145,16 +143,16 @@ public readonly partial struct RemotePath : IEquatable<RemotePath>
 	// 이 경로가 주어진 조상 아래에 있는지
 	public bool IsUnder(RemotePath root)
     {
-	// Every path is under the root, including the root itself.
-	if (root.IsRoot) return true;
-	var	value = Value;
-	var ancestor = root.Value;
-	// A path is never under itself. Checking for '/' at the boundary keeps "/ab" from counting as
-	// under "/a".
-	return value.Length > ancestor.Length
-		&& value[ancestor.Length] == '/'
-		&& value.AsSpan(0, ancestor.Length).SequenceEqual(ancestor.AsSpan());
-	}
+        // Every path is under the root, including the root itself.
+        if (root.IsRoot) return true;
+        var value = Value;
+        var ancestor = root.Value;
+        // A path is never under itself. Checking for '/' at the boundary keeps "/ab" from counting as
+        // under "/a".
+        return value.Length > ancestor.Length
+            && value[ancestor.Length] == '/'
+            && value.AsSpan(0, ancestor.Length).SequenceEqual(ancestor.AsSpan());
+    }
 
     // 앞에서부터 구성 요소를 차례로 낸다. 루트는 구성 요소가 없다.
     public SegmentEnumerator Segments => new(Value);
@@ -241,31 +239,30 @@ public readonly partial struct RemotePath : IEquatable<RemotePath>
 	/// string.
 	/// </summary>
 	public ref struct SegmentEnumerator
-{
-	readonly string _path;
-	int _start;
-
-    internal SegmentEnumerator(string path) { _path = path; _start = 0; Current = default; }
-	public ReadOnlySpan<char> Current { get; private set; }
-
-		/// <summary>
-		/// Returns a copy so foreach can iterate directly. Enumerating the root yields nothing.
-		/// </summary>
-		public readonly SegmentEnumerator GetEnumerator() => this;
-
-
-    public bool MoveNext()
     {
-	var span = _path.AsSpan();
-		while (_start < span.Length && span[_start] == '/')
-			_start++;
-		if (_start >= span.Length)
-			return false;
-		var next = span[_start..].IndexOf('/');
-		var end = next < 0 ? span.Length : _start + next;
-		Current = span[_start..end];
-		_start = end;
-		return true;
-	}
-}
+        readonly string _path;
+        int _start;
+
+        internal SegmentEnumerator(string path) { _path = path; _start = 0; Current = default; }
+        public ReadOnlySpan<char> Current { get; private set; }
+
+        /// <summary>
+        /// Returns a copy so foreach can iterate directly. Enumerating the root yields nothing.
+        /// </summary>
+        public readonly SegmentEnumerator GetEnumerator() => this;
+
+        public bool MoveNext()
+        {
+            var span = _path.AsSpan();
+            while (_start < span.Length && span[_start] == '/')
+                _start++;
+            if (_start >= span.Length)
+                return false;
+            var next = span[_start..].IndexOf('/');
+            var end = next < 0 ? span.Length : _start + next;
+            Current = span[_start..end];
+            _start = end;
+            return true;
+        }
+    }
 }

@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace XFtp.Abstractions;
 
-// 값이 없는 성공/실패 결과 [Normative]
+// 값이 없는 성공/실패 결과
 public readonly struct Result
 {
     /// <summary>

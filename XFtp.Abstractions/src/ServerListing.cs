@@ -10,18 +10,18 @@ public readonly record struct ListingLine(ReadOnlyMemory<byte> Raw, string Decod
 
 public sealed record ListingContext(RemotePath Directory, DateTimeOffset NowUtc, Encoding Encoding);
 
-// 목록 파서가 한 줄을 처리한 결과 [Initial]
+// 목록 파서가 한 줄을 처리한 결과
 public enum ListingOutcomeKind
 {
     /// <summary>엔트리 줄이다.</summary>
     Entry,
     /// <summary>엔트리가 아닌 줄: 합계·안내 등.</summary>
     NotAnEntry,
-    /// <summary>이 줄은 이 형식이 아니다: 실패를 누적만 하고 다음 형식으로 넘긴다(PC-sftp-windows-server-listing).
+    /// <summary>이 줄은 이 형식이 아니다: 실패를 누적만 하고 다음 형식으로 넘긴다.
     /// Different from Rejected: this outcome tells the caller to try another dialect's parser for
     /// the line.</summary>
     NotThisDialect,
-    /// <summary>형식은 맞지만 줄을 해석하지 못한 거부다: 다음 형식을 돌리지 않고 이 사유로 목록을 실패시킨다(PC-sftp-common-listing-and-portability).</summary>
+    /// <summary>형식은 맞지만 줄을 해석하지 못한 거부다: 다음 형식을 돌리지 않고 이 사유로 목록을 실패시킨다.</summary>
     Rejected
 }
 
