@@ -10,16 +10,16 @@ namespace XFtp.Protocols.Ftp;
 /// <summary>
 /// FTP/FTPS가 <see cref="IFileSystemBackend"/>을 만나는 곳.
 ///
-/// 명령(제어 연결)과 전송(데이터 연결)은 별개라서, 전송 중에도 새 명령을 받아들일 수 있다
-/// (스펙 §5.4). 하지만 우리는 **명령을 직렬화**한다 — 동시에 한 줄씩만 나가게 한다.
+/// 명령(제어 연결)과 전송(데이터 연결)은 별개라서, 전송 중에도 새 명령을 받아들일 수 있다.
+/// 하지만 우리는 **명령을 직렬화**한다 — 동시에 한 줄씩만 나가게 한다.
 ///
 /// 왜 직렬화하나:
 /// - 응답(예: <c>151</c>)이 어느 명령에 속하는지가 명확해진다.
-/// - <c>PortCommand</c>가 데이터 연결마다 하나씩 리스너를 여는데(§5.3 주의), 그게 명령과 엮인다.
-/// - 전송 동시성은 별개의 정책(<c>TransferLimiter</c>)이 맡는다 — 명령 채널을 병렬화하면 안 된다.
+/// - <c>PORT</c>가 데이터 연결마다 하나씩 리스너를 여는데, 그게 명령과 엮인다.
+/// - 전송 동시성은 별개의 정책(<see cref="FtpBackendPool"/>)이 맡는다 — 명령 채널을 병렬화하면 안 된다.
 ///
-/// <para><b>목록의 계약(§4):</b> MLSD가 있으면 MLSD, 없으면 LIST. NLST는 쓰지 않는다. FEAT가 광고한
-/// MLSD는 어디서나 믿는다. 파서는 §9 레지스트리가 LIST 줄마다 고른다.</para>
+/// <para><b>목록의 계약:</b> MLSD가 있으면 MLSD, 없으면 LIST. NLST는 쓰지 않는다. FEAT가 광고한
+/// MLSD는 어디서나 믿는다. 파서는 <see cref="ListingParserRegistry"/>가 LIST 줄마다 고른다.</para>
 /// </summary>
 public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
 {
@@ -43,7 +43,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
     /// <summary>제어 연결이 아직 살아 있는지. 풀이 끊긴 연결을 다시 빌려 주지 않는 데 쓴다.</summary>
     public bool IsConnected => _control.IsConnected;
 
-    /// <summary>열린 제어 채널을 백엔드로 감싼다(§6 경계 1). 자격증명과 배너는 이미 교환됐어야 한다.</summary>
+    /// <summary>열린 제어 채널을 백엔드로 감싼다. 자격증명과 배너는 이미 교환됐어야 한다.</summary>
     public static FtpBackend Wrap(FtpControlChannel control, int maxConcurrentTransfers = 4,
         ListingParserRegistry? parsers = null, TimeProvider? time = null)
         => new(control, FtpCapabilities.FromFeatures(control.Features, "ftp", maxConcurrentTransfers),
@@ -62,7 +62,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         return new WireLease(_wire);
     }
 
-    /// <summary>처음 목록을 세션이 결정했을 때, 그에 맞춰 광고를 좁힌다(§4.8) — 한 번만.</summary>
+    /// <summary>처음 목록을 세션이 결정했을 때, 그에 맞춰 광고를 좁힌다 — 한 번만.</summary>
     private void NarrowCapabilities(string? dialect)
     {
         if (_dialectNarrowed)
@@ -82,7 +82,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         using var _ = await LockWireAsync(ct).ConfigureAwait(false);
 
         // 데이터 연결이 열리기 전에 TYPE를 보낸다 — 일부 서버는 전송 중 타입을 바꾸지 못한다.
-        // TYPE A: 목록은 줄 단위(§5.4.4).
+        // TYPE A: 목록은 줄 단위.
         var verb = _control.Features.Has("MLSD") ? "MLSD" : "LIST";
         await _control.SendAsync("TYPE A", ct).ConfigureAwait(false);
 
@@ -96,7 +96,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         var ctx = new ListingContext(directory, _time.GetUtcNow(), _control.Encoding);
         var report = _parsers.ParseAll(lines, ctx);
 
-        // 파서가 정착했을 수 있으니(§9.4) 광고를 그에 맞춰 다듬는다 — SwitchTo는 한 번만 일어난다.
+        // 파서가 정착했을 수 있으니 광고를 그에 맞춰 다듬는다 — NarrowCapabilities는 한 번만 일어난다.
         NarrowCapabilities(report.Dialect);
 
         // An empty result with unparsed lines is a failure, not an empty folder. A folder that is
@@ -110,15 +110,15 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         return Result<IReadOnlyList<RemoteEntry>>.Ok(report.Entries);
     }
 
-    /// <summary>마지막 목록의 해석 측정(§4.8, §20.6) — 엔진이 Efficiency 채널로 옮긴다.</summary>
+    /// <summary>마지막 목록의 해석 측정 — 읽지 못한 줄을 알리는 데 쓴다.</summary>
     public ListingParseReport? LastListingReport { get; private set; }
 
     public async ValueTask<Result<RemoteEntry>> StatAsync(RemotePath path, CancellationToken ct)
     {
-        // MLST는 경로 하나에 대한 구조화 응답이라 가장 정확하다(§4.5). 다만 이 서버가
+        // MLST는 경로 하나에 대한 구조화 응답이라 가장 정확하다. 다만 이 서버가
         // MLSD는 광고하면서 MLST는 거부하는 경우(ProFTPD에서 흔함)에도 stat 전체가 죽지 않도록,
-        // 명령 자체가 실패했을 때만 조상 나열로 내려간다. "경로가 없다"(550은 RFC가 규정하지 않는다 — §4.5)는
-        // 그 서버도 MLST로 답한다 — 그 응답이 곧 Missing이지, 폴백 사유가 아니다.
+        // 명령 자체가 실패했을 때만 조상 나열로 내려간다. "경로가 없다"(550은 RFC가 규정하지 않는다)는
+        // 그 서버도 MLST로 답한다 — 그 응답이 곧 NotFound이지, 폴백 사유가 아니다.
         if (_control.Features.Has("MLST"))
         {
             // The MLST attempt takes and releases its own lease. The fallback listing below takes
@@ -178,11 +178,11 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
     }
 
     /// <summary>
-    /// 데이터 연결 하나로 명령을 보내고, 끝까지 읽는다(§5.4.4).
+    /// 데이터 연결 하나로 명령을 보내고, 끝까지 읽는다.
     /// </summary>
     private async ValueTask<Result<byte[]>> ReadDataAsync(string verb, RemotePath path, CancellationToken ct)
     {
-        // 경계 2개로 나누지 않는다(§6.6) — 명령·데이터·응답이 하나의 자원이다.
+        // 경계 2개로 나누지 않는다 — 명령·데이터·응답이 하나의 자원이다.
         var channel = await _control.OpenDataChannelAsync(ct).ConfigureAwait(false);
         if (channel.IsFailure)
             return channel.ToFailure<byte[]>();
@@ -213,11 +213,11 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         using var buffer = new MemoryStream();
 
         // 끝까지 읽는 과정의 실패(데이터 연결이 도중에 끊김)도 결과로 돌려준다.
-        // 예외를 JobRunner까지 올려보내면 "잠깐 끊김"이 "서버가 죽음"으로 보인다.
+        // 예외를 전송 큐까지 올려보내면 "잠깐 끊김"이 "서버가 죽음"으로 보인다.
         try
         {
             // Cancellation still propagates as an exception. Every other read failure becomes a
-            // Transport result.
+            // Transient result.
             await stream.CopyToAsync(buffer, ct).ConfigureAwait(false);
         }
         catch (Exception e) when (e is not OperationCanceledException)
@@ -255,7 +255,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
             }
             start = i + 1;
         }
-        // EOF 없이 끊긴 데이터(§5.4.4)의 남은 조각은 정상적인 줄이 아니다.
+        // EOF 없이 끊긴 데이터의 남은 조각은 정상적인 줄이 아니다.
         if (start < data.Length)
         {
             var tail = data.AsMemory(start);
@@ -421,7 +421,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
             : Result.Fail(FtpReplyClassification.Classify(reply.Value, $"{verb} {path}"));
     }
 
-    // 이미 있다는 문장은 서버마다 다르다(§12.11 원칙 4 — 문장을 단서로 추측하지 않는다).
+    // 이미 있다는 문장은 서버마다 다르다(문장을 단서로 추측하지 않는다).
     // 다만 MKD의 550은 "있다"라는 뜻으로 서버들이 사실상 통일해서 쓴다.
     private static bool LooksLikeExists(string text)
         => text.Contains("exists", StringComparison.OrdinalIgnoreCase)
@@ -459,7 +459,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{owner}{group}{other}");
     }
 
-    // -- 전송(1층과 2층이 여기서 다시 만난다, §7.2b) ------------------------------------------
+    // -- 전송(1층과 2층이 여기서 다시 만난다) ------------------------------------------------
 
     public async ValueTask<Result<TransferStream>> OpenReadAsync(RemotePath path, long offset, CancellationToken ct)
     {
@@ -479,17 +479,17 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
 
         if (mode == WriteMode.FailIfExists)
         {
-            // 덮어쓰지 않는 것도 계약이다 — 덮어쓰기는 의도가 아니라 손실이다(§6.6).
+            // 덮어쓰지 않는 것도 계약이다 — 덮어쓰기는 의도가 아니라 손실이다.
             var existing = await StatAsync(path, ct).ConfigureAwait(false);
             if (existing.IsSuccess)
                 return Result<TransferStream>.Fail(FailureKind.AlreadyExists, $"이미 있다: {path}");
         }
 
-        // The offset is only honoured for ResumePartial. Every other mode starts the write at 0.
+        // The offset is only honoured for Resume. Every other mode starts the write at 0.
         return await StartTransferAsync("STOR", path, mode == WriteMode.Resume ? offset : 0, ct).ConfigureAwait(false);
     }
 
-    /// <summary>TYPE I → (필요하면) REST → 데이터 연결 → 명령(§5.4.3·5.4.4). 전송 시작은 이 단계들이다.</summary>
+    /// <summary>TYPE I → (필요하면) REST → 데이터 연결 → 명령. 전송 시작은 이 단계들이다.</summary>
     private async ValueTask<Result<TransferStream>> StartTransferAsync(string verb, RemotePath path, long offset,
         CancellationToken ct)
     {
@@ -497,7 +497,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
         var handedOver = false;
         try
         {
-            // TYPE I: 전송은 반드시 바이너리(§5.4.4).
+            // TYPE I: 전송은 반드시 바이너리.
             var type = await _control.SendExpectingSuccessAsync("TYPE I", ct).ConfigureAwait(false);
             if (type.IsFailure)
                 return type.ToFailure<TransferStream>();
@@ -534,7 +534,7 @@ public sealed class FtpBackend : IFileSystemBackend, IAsyncDisposable
                 return Result<TransferStream>.Fail(FtpReplyClassification.Classify(reply.Value, $"{verb} {path}"));
             }
 
-            // 스트림에 lease를 넘긴다 — 전송이 끝나야 백엔드가 풀린다(§5.4.4).
+            // 스트림에 lease를 넘긴다 — 전송이 끝나야 백엔드가 풀린다.
             var stream = new FtpDataStream(channel.Value, _control, ct, wireLease);
             handedOver = true;
             return Result<TransferStream>.Ok(stream);

@@ -3,8 +3,7 @@ using XFtp.Abstractions;
 namespace XFtp.Protocols.Ftp.Listing;
 
 /// <summary>
-/// 해석기를 우선순위 순서대로 돌려 <strong>목록마다 방언을 정한다</strong>
-/// (시스템 문서 19.1).
+/// 해석기를 우선순위 순서대로 돌려 <strong>목록마다 방언을 정한다</strong>.
 ///
 /// <para>
 /// 손대는 점은 두 가지다. 첫째, 처음으로 줄을 맡은 해석기의 방언 이름을
@@ -41,7 +40,7 @@ public sealed class ListingParserRegistry
     /// <summary>
     /// <para>
     /// 누구도 못 푼 <strong>평범한 줄</strong>은 조용히 지나가는 일이 없다.
-    /// 평범한 줄이 아무에게도 풀리지 않았다는 것은 구문 분석기의 공백이다(18.2.4).
+    /// 평범한 줄이 아무에게도 풀리지 않았다는 것은 구문 분석기의 공백이다.
     /// </para>
     /// </summary>
     public ListingParseReport ParseAll(IReadOnlyList<ListingLine> lines, ListingContext context)

@@ -4,11 +4,11 @@ using XFtp.Abstractions;
 namespace XFtp.Protocols.Ftp.Listing;
 
 /// <summary>
-/// RFC 3659 의 MLSD/MLST 목록 해석기 (시스템 문서 19.2).
+/// RFC 3659 의 MLSD/MLST 목록 해석기.
 ///
 /// <para>
 /// 줄은 <c>fact1=value;fact2=value;; 이름</c> 꼴이다. 사실 사전의 키는
-/// <strong>대소문자를 가리지 않는다(3.5)</strong>.
+/// <strong>대소문자를 가리지 않는다</strong>.
 /// </para>
 /// <para>
 /// <code>cdir</code>·<code>pdir</code> 은 목록 자신이나 부모를 가리키는 줄이다.
@@ -182,7 +182,7 @@ public sealed class MlsdListingParser : IListingParser
     ///
     /// <para>
     /// <c>ls -l</c> 의 <c>rwxr-x---</c> 를 복원하는 것이 아니다 — 유닉스는
-    /// <c>rws</c>·<c>rwt</c> 처럼 같은 비트를 적는 글자 여럿을 둔다(19.2).
+    /// <c>rws</c>·<c>rwt</c> 처럼 같은 비트를 적는 글자 여럿을 둔다.
     /// <c>unix.mode</c> 는 이미 수로 온 값이므로 끝의 세 자리만 읽는다.
     /// </para>
     /// </summary>

@@ -4,12 +4,12 @@ using XFtp.Abstractions;
 namespace XFtp.Protocols.Ftp.Listing;
 
 /// <summary>
-/// <c>ls -l</c> 한 줄을 RemoteEntry 로 바꾼다 (시스템 문서 19.2).
+/// <c>ls -l</c> 한 줄을 RemoteEntry 로 바꾼다.
 ///
 /// <para>
 /// 규칙은 세 갈래다 — 권한 글자가 종류를 정하고, 월 이름 세 글자가 필드
 /// 사이의 칸 수에 기대지 않게 하며, 최근 여섯 달보다 먼 파일은 연도가
-/// 시각 자리를 차지한다는 점(3.4.1).
+/// 시각 자리를 차지한다는 점.
 /// </para>
 /// </summary>
 public sealed class UnixListingParser : IListingParser
@@ -157,7 +157,7 @@ public sealed class UnixListingParser : IListingParser
         return false;
     }
 
-    /// <summary>지역 설정 바뀜에 대비해 ASCII 숫자만 읽는다 — 17.2.8.</summary>
+    /// <summary>지역 설정 바뀜에 대비해 ASCII 숫자만 읽는다.</summary>
     private static bool TryReadDay(string text, int monthStart, int dayEnd, out int day)
     {
         int i = monthStart + 3;
