@@ -31,7 +31,7 @@ public sealed partial class FtpControlChannel : IAsyncDisposable
         var stem = Encoding.GetBytes(verb + " ");
         // An empty RawBytes means "no original bytes", so the text value is encoded with the
         // current Encoding instead.
-        var encoded = path.RawBytes.IsEmpty ? (ReadOnlyMemory<byte>)Encoding.GetBytes(path.Value) : path.RawBytes;
+        var encoded = path.RawBytes.IsEmpty ? Encoding.GetBytes(path.Value) : path.RawBytes;
         // Room for the verb plus space, the path bytes and the two-byte CRLF terminator; e.g. "CWD
         // " (4) + 3 path bytes + 2 = 9 bytes.
         var payload = new byte[stem.Length + encoded.Length + 2];

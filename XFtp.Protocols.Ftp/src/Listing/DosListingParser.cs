@@ -50,11 +50,11 @@ public sealed class DosListingParser : IListingParser
         // The name is everything after the size and may contain spaces.
         var name = text[cursor..];
         var named = ListingNames.ToPath(line, cursor, name, context);
-        if (named.IsFailure) return ListingOutcome.Rejected(named.Failure!);
+        if (named.IsFailure) return ListingOutcome.Rejected(named.Failure);
 
         return ListingOutcome.Entry(new RemoteEntry
         {
-            Path = named.Value!,
+            Path = named.Value,
             Kind = kind,
             Size = size,
             ModifiedUtc = modified,

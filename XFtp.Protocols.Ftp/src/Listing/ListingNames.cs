@@ -18,9 +18,9 @@ internal static class ListingNames
         var raw = ExtractRawName(line, nameCharIndex, name, context.Encoding);
         var fullPath = raw.IsEmpty ? ReadOnlyMemory<byte>.Empty : ComposeFullPath(context.Directory, raw.Span, context.Encoding);
         if (!context.Directory.TryCombine(name, fullPath, out var combined, out var why))
-            return Result<RemotePath>.Fail(FailureKind.Protocol, why!, line.Decoded);
+            return Result<RemotePath>.Fail(FailureKind.Protocol, why, line.Decoded);
 
-        return Result<RemotePath>.Ok(combined!);
+        return Result<RemotePath>.Ok(combined);
     }
 
     /// <summary>줄의 바이트에서 이름 자리부터의 꼬리를 뽑는다 — 다시 인코딩한 이름과 같으면 필요 없으므로 비운다.</summary>

@@ -92,11 +92,11 @@ public sealed class MlsdListingParser : IListingParser
 
         string rawName = text[nameStart..];
         Result<RemotePath> path = ListingNames.ToPath(in line, nameStart, rawName, context);
-        if (path.IsFailure) return ListingOutcome.Rejected(path.Failure!);
+        if (path.IsFailure) return ListingOutcome.Rejected(path.Failure);
 
         RemoteEntry entry = new()
         {
-            Path = path.Value!,
+            Path = path.Value,
             Kind = kind,
             Size = kind == EntryKind.File ? size : null,
             ModifiedUtc = modified,

@@ -78,7 +78,7 @@ public sealed class SocketFtpTransport : IFtpTransport
                 // A failed implicit handshake closes the socket instead of handing back a
                 // plaintext transport.
                 await transport.DisposeAsync().ConfigureAwait(false);
-                return Result<IFtpTransport>.Fail(upgraded.Failure!);
+                return Result<IFtpTransport>.Fail(upgraded.Failure);
             }
         }
         return Result<IFtpTransport>.Ok(transport);
@@ -88,7 +88,7 @@ public sealed class SocketFtpTransport : IFtpTransport
     public async ValueTask<Result> UpgradeToTlsAsync(CancellationToken ct)
     {
         var upgraded = await WrapAsync(_stream, ct).ConfigureAwait(false);
-        if (upgraded.IsFailure) return Result.Fail(upgraded.Failure!);
+        if (upgraded.IsFailure) return Result.Fail(upgraded.Failure);
 
         // Both fields move to the TLS stream, so every later read and write on Stream is encrypted
         // and IsSecure turns true.
@@ -191,7 +191,7 @@ public sealed class SocketFtpTransport : IFtpTransport
         if (verdict.IsFailure)
         {
             await ssl.DisposeAsync().ConfigureAwait(false);
-            return Result<SslStream>.Fail(verdict.Failure!);
+            return Result<SslStream>.Fail(verdict.Failure);
         }
 
         return Result<SslStream>.Ok(ssl);
