@@ -9,11 +9,11 @@ public static class SecretScrubber
     public static string? Scrub(string? text)
     {
         if (string.IsNullOrEmpty(text)) return text;
-        text = XFtpListFormatParser.PassKeywordRegex().Replace(text, Mask);
-        text = XFtpListFormatParser.AccountKeywordRegex().Replace(text, Mask);
-        text = XFtpListFormatParser.UrlCredentialsRegex().Replace(text, "$1://$2:" + Mask + "@");
-        text = XFtpListFormatParser.AuthorizationHeaderRegex().Replace(text, "Authorization: $1 " + Mask);
-        text = XFtpListFormatParser.SignatureParameterRegex().Replace(text, "Signature=" + Mask);
-        return XFtpListFormatParser.SecretAssignmentRegex().Replace(text, "$1=" + Mask);
+        text = SecretPatterns.PassKeywordRegex().Replace(text, Mask);
+        text = SecretPatterns.AccountKeywordRegex().Replace(text, Mask);
+        text = SecretPatterns.UrlCredentialsRegex().Replace(text, "$1://$2:" + Mask + "@");
+        text = SecretPatterns.AuthorizationHeaderRegex().Replace(text, "Authorization: $1 " + Mask);
+        text = SecretPatterns.SignatureParameterRegex().Replace(text, "Signature=" + Mask);
+        return SecretPatterns.SecretAssignmentRegex().Replace(text, "$1=" + Mask);
     }
 }

@@ -1,10 +1,8 @@
-using System.Runtime.InteropServices;
-using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 
 namespace XFtp.Core
 {
-    public static partial class XFtpListFormatParser
+    public static partial class SecretPatterns
     {
         [GeneratedRegex("(?<=\\bACCT\\s)\\S+", RegexOptions.IgnoreCase)]
         internal static partial Regex AccountKeywordRegex();
