@@ -179,7 +179,6 @@ public sealed class FileTransferEngine
             return Fail(FailureKind.Local, $"부분 파일을 목적지 이름으로 바꾸지 못했다: {ex.Message}");
         }
 
-        string timestamp = string.Empty;
         if (request.PreserveTimestamp && stat.Value.ModifiedUtc is { } modified)
         {
             try
@@ -190,14 +189,13 @@ public sealed class FileTransferEngine
             }
             catch (Exception ex)
             {
-                timestamp = $"; 시각 보존 실패: {ex.Message}";
                 return Result<TransferOutcome>.Ok(new TransferOutcome
                 {
                     BytesTransferred = written,
                     ResumedFromOffset = offset,
                     Elapsed = clock.Elapsed,
                     Checksum = verified.Value.Length == 0 ? null : verified.Value,
-                    Verification = DescribeVerification(verified.Value, expectedSize) + timestamp,
+                    Verification = DescribeVerification(verified.Value, expectedSize) + $"; 시각 보존 실패: {ex.Message}",
                 });
             }
         }

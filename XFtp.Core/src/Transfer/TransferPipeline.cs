@@ -143,7 +143,7 @@ public static class TransferPipeline
         bool sourceIsDisk,
         DiskIoScheduler disk,
         RateLimiter rate,
-        System.Threading.Channels.ChannelWriter<Chunk> writer,
+        ChannelWriter<Chunk> writer,
         int bufferSize,
         CancellationToken ct)
     {

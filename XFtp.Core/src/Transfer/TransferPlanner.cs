@@ -1,4 +1,3 @@
-using System.IO;
 using XFtp.Abstractions;
 using XFtp.Core.Filters;
 
@@ -268,7 +267,7 @@ public sealed class TransferPlanner
 
             if (isDirectory)
             {
-                var descended = WalkUp(entry.FullName, remote!, depth + 1, transfers, directories, skipped);
+                var descended = WalkUp(entry.FullName, remote, depth + 1, transfers, directories, skipped);
                 if (descended.IsFailure)
                 {
                     return descended;
@@ -279,7 +278,7 @@ public sealed class TransferPlanner
 
             transfers.Add(new TransferRequest
             {
-                Remote = remote!,
+                Remote = remote,
                 LocalPath = entry.FullName,
                 Direction = TransferDirection.Upload,
                 Overwrite = _options.Overwrite,

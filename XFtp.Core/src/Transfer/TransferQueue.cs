@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using XFtp.Abstractions;
 
 namespace XFtp.Core.Transfer;
@@ -11,7 +10,7 @@ namespace XFtp.Core.Transfer;
 /// 같은 우선순위 안에서 맨 앞으로 와 연결이 불안정한 사이트에서 큐가 굶는 일을 막는다.
 ///
 /// 정지 명령 자체는 이 클래스에 없다. 전송이 하나뿐이라 전송 쌍과 해제 진행을
-/// 가진 <see cref="TransferDispatcher"/>에서 한다.
+/// 가진 <see cref="TransferScheduler"/>에서 한다.
 /// </summary>
 public sealed class TransferQueue
 {

@@ -139,7 +139,7 @@ public sealed class TransferQueueStore
         {
             // An entry whose path no longer parses is skipped and reported, so the other entries
             // are still restored.
-            if (!RemotePath.TryParse(item.Remote, default(ReadOnlyMemory<byte>), out RemotePath remote, out string reason))
+            if (!RemotePath.TryParse(item.Remote, out RemotePath remote, out string reason))
             {
                 problems.Add(new Failure(FailureKind.Local, "저장된 원격 경로를 쓸 수 없다: " + reason, item.Remote));
                 continue;

@@ -68,10 +68,10 @@ public sealed class TransferScheduler
         // item's attempts.
         Result<IBackendLease> rent = await pool.RentAsync(ct).ConfigureAwait(false);
         if (rent.IsFailure)
-            return Handle(queue, item, rent.Failure!);
+            return Handle(queue, item, rent.Failure);
 
         Result<TransferOutcome> outcome;
-        await using (IBackendLease lease = rent.Value!)
+        await using (IBackendLease lease = rent.Value)
         {
             var progress = new Progress<TransferProgress>(p => queue.ReportProgress(item.Id, p));
             try
@@ -96,10 +96,10 @@ public sealed class TransferScheduler
         // Handled after the lease is disposed, so the slot is free before any retry is scheduled.
         if (outcome.IsFailure)
         {
-            return Handle(queue, item, outcome.Failure!);
+            return Handle(queue, item, outcome.Failure);
         }
 
-        queue.Complete(item.Id, outcome.Value!);
+        queue.Complete(item.Id, outcome.Value);
         return Result.Ok();
     }
 
