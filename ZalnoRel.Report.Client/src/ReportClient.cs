@@ -132,7 +132,7 @@ public sealed class ReportClient : IDisposable
                 FileShare.ReadWrite,
                 bufferSize: 64 * 1024,
                 FileOptions.SequentialScan | FileOptions.Asynchronous);
-            var header = new byte[6];
+            var header = new byte[BinaryLogWriter.Header.Length];
             int read;
             try
             {
@@ -145,7 +145,7 @@ public sealed class ReportClient : IDisposable
             }
             // Rewind so the checked header bytes are uploaded too.
             raw.Position = 0;
-            if (read != 6 || !header.AsSpan().SequenceEqual("XLOGB\u0001"u8))
+            if (read != header.Length || !header.AsSpan().SequenceEqual(BinaryLogWriter.Header))
             {
                 await raw.DisposeAsync();
                 throw new InvalidDataException("올바른 zalnoRel 바이너리 로그가 아닙니다.");
