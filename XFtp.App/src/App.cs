@@ -73,6 +73,6 @@ public partial class App : Application
         log.WriteStartup();
         var productKey = ReportProductKey.Resolve();
         // A null, empty or whitespace-only key yields no client; the dialog then disables sending.
-        return (log, string.IsNullOrWhiteSpace(productKey) ? null : new XftpReportApi(productKey!, log.CurrentPath));
+        return (log, string.IsNullOrWhiteSpace(productKey) ? null : new XftpReportApi(productKey, log.CurrentPath));
     }
 }

@@ -15,8 +15,7 @@ namespace XFtp.App;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// Virtual-key code for Escape, used both to match the WinUI key event and to poll the physical
-    /// key with GetAsyncKeyState.
+    /// Virtual-key code for Escape, used to poll the physical key with GetAsyncKeyState.
     /// </summary>
     private const int VkEscape = 0x1B;
     private readonly string _dataRoot = Path.Combine(
@@ -69,7 +68,7 @@ public sealed partial class MainWindow : Window
     private void OnWindowKeyDown(object sender, KeyRoutedEventArgs args)
     {
         // Any other key, and Escape while a hold is already being timed, is left alone.
-        if (args.Key != (Windows.System.VirtualKey)VkEscape || _escapeHoldActive)
+        if (args.Key != Windows.System.VirtualKey.Escape || _escapeHoldActive)
         {
             return;
         }

@@ -109,7 +109,7 @@ public sealed partial class SessionView : UserControl
         // capabilities (null) still go ahead.
         if (Shell.RemoteCapabilities is { Permissions: false } caps)
         {
-            Shell.Log.Warn(new Failure(FailureKind.Unsupported, caps.Explain("Permissions")));
+            Shell.Log.Warn(new Failure(FailureKind.Unsupported, caps.Explain(nameof(BackendCapabilities.Permissions))));
             return;
         }
         var mode = await Ask.AskPermissionsAsync();

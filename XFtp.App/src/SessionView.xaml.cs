@@ -181,7 +181,7 @@ public sealed partial class SessionView : UserControl
         }
     }
 
-    private async void OnLocalDoubleTapped(object sender, Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
+    private async void OnLocalDoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
     {
         if (LocalList.SelectedItem is FileRowViewModel { IsDirectory: true } row)
         {
@@ -200,7 +200,7 @@ public sealed partial class SessionView : UserControl
     {
         if (XFtp.Abstractions.RemotePath.TryParse(Shell.RemotePathText, out var current, out _))
         {
-            await Shell.NavigateRemoteAsync(current.Parent!.Value, _lifetime.Token);
+            await Shell.NavigateRemoteAsync(current.Parent.Value, _lifetime.Token);
         }
     }
 
@@ -212,7 +212,7 @@ public sealed partial class SessionView : UserControl
         }
     }
 
-    private async void OnRemoteDoubleTapped(object sender, Microsoft.UI.Xaml.Input.DoubleTappedRoutedEventArgs e)
+    private async void OnRemoteDoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
     {
         if (RemoteList.SelectedItem is FileRowViewModel { IsDirectory: true, RemotePath: { } path })
         {

@@ -42,7 +42,7 @@ public sealed class RemoteDirectoryTree
 
         // Node paths are stored as strings, so they are parsed again on every expansion; a
         // malformed path fails that expansion only.
-        if (!RemotePath.TryParse(node.FullPath, default, out var path, out var reason))
+        if (!RemotePath.TryParse(node.FullPath, out var path, out var reason))
         {
             return Result<IReadOnlyList<DirectoryNodeViewModel>>.Fail(FailureKind.Rejected, reason);
         }

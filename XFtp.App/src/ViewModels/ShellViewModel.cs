@@ -58,7 +58,7 @@ public sealed class ShellViewModel : ObservableBase
     public RemoteActionsViewModel Actions { get; }
 
     /// <summary>연결 때마다 새로 만든다 — 종료도 Queue가 아니라 여기서 멈춘다.</summary>
-    public XFtp.Abstractions.IBackendPool? Pool => _pool;
+    public IBackendPool? Pool => _pool;
 
     /// <summary>사용자에게 예·아니오를 묻는다(제목, 본문) — 화면이 UserPrompts로 채운다. 비어 있으면 묻지 않는다.</summary>
     public Func<string, string, Task<bool>>? Confirm { get; set; }
@@ -188,7 +188,7 @@ public sealed class ShellViewModel : ObservableBase
     // ------------------------------------------------------------------ 연결
 
     /// <summary>
-    /// 접속만 한다 — 목록 읽기나 전송을 여기서 시작하지 않는다(컨트랙트).
+    /// 접속만 한다 — 목록 읽기나 전송을 여기서 시작하지 않는다.
     /// 실패는 던지지 않고 로그로 알려 화면 계층까지 밖으로 새지 않게 한다.
     /// </summary>
     public async Task ConnectAsync(SiteProfile site, string? passwordOverride, CancellationToken ct)
@@ -238,7 +238,7 @@ public sealed class ShellViewModel : ObservableBase
             pool = new FtpBackendPool(
                 settings, factory, site.MaxConcurrentTransfers, () => timeline);
 
-            // 목록 읽기나 전송을 여기서 시작하지 않는다(컨트랙트) — 임대해 보는 것도 능력을 묻기 위해서일 뿐이다.
+            // 목록 읽기나 전송을 여기서 시작하지 않는다 — 임대해 보는 것도 능력을 묻기 위해서일 뿐이다.
             _unknownIdentity = null;
             var opened = await pool.OpenAsync(ct);
             // A first-seen certificate fails inside the handshake on a pool thread; the user is
@@ -342,7 +342,7 @@ public sealed class ShellViewModel : ObservableBase
     }
 
     /// <summary>마지막으로 알아낸 서버의 능력이다 — 연결되어 있지 않으면 비어 있다.</summary>
-    public XFtp.Abstractions.BackendCapabilities? RemoteCapabilities { get; private set; }
+    public BackendCapabilities? RemoteCapabilities { get; private set; }
 
     public void StartQueue()
     {
@@ -430,7 +430,7 @@ public sealed class ShellViewModel : ObservableBase
         return $"{site.User}@{site.Host}:{site.Port} · {security} · 동시 연결 {capabilities.MaxConcurrentTransfers}";
     }
 
-    private static string DescribeCapabilities(XFtp.Abstractions.BackendCapabilities capabilities)
+    private static string DescribeCapabilities(BackendCapabilities capabilities)
     {
         var parts = new[]
         {
@@ -678,8 +678,8 @@ public sealed class ShellViewModel : ObservableBase
             // The remote side moves only if the current remote path parses and the local folder
             // name can be joined to it; otherwise the remote side stays where it is.
             if (name.Length > 0 &&
-                RemotePath.TryParse(RemotePathText, default(ReadOnlyMemory<byte>), out var current, out _) &&
-                current.TryCombine(name, default(ReadOnlyMemory<byte>), out var moved, out _))
+                RemotePath.TryParse(RemotePathText, out var current, out _) &&
+                current.TryCombine(name, out var moved, out _))
             {
                 await NavigateRemoteAsync(moved.Value, ct);
             }
@@ -694,7 +694,7 @@ public sealed class ShellViewModel : ObservableBase
         }
 
         // 원격 경로로 쓸 수 없는 문자열은 서버에 보내기 전에 여기서 거른다.
-        if (!RemotePath.TryParse(path, default(ReadOnlyMemory<byte>), out var parsed, out var pathFailure))
+        if (!RemotePath.TryParse(path, out var parsed, out var pathFailure))
         {
             Warn(new Failure(FailureKind.Unsupported, $"쓸 수 없는 원격 경로다: {pathFailure}"));
             return;
@@ -763,7 +763,7 @@ public sealed class ShellViewModel : ObservableBase
     ///
     /// 목록 조회가 실패한 것이 아니라 해당 줄만 목록에서 빠진다는 점이 조용히 넘어갈 문제다.
     /// </summary>
-    private void ReportListingTrouble(XFtp.Abstractions.IFileSystemBackend backend)
+    private void ReportListingTrouble(IFileSystemBackend backend)
     {
         // Only the FTP backend keeps a report of unparsed listing lines; other backends are
         // skipped.
@@ -777,21 +777,21 @@ public sealed class ShellViewModel : ObservableBase
             return;
         }
 
-        Warn(new XFtp.Abstractions.Failure(
-            XFtp.Abstractions.FailureKind.Protocol,
+        Warn(new Failure(
+            FailureKind.Protocol,
             $"목록 {report.Unparsed.Count}줄을 해석하지 못했다 — 그 항목들은 화면에 없다",
             report.Unparsed[0].ServerResponse));
     }
 
     /// <summary>원격은 디렉터리가 먼저 오게 하고 각 묶음 안에서 이름순.</summary>
-    private static IEnumerable<XFtp.Abstractions.RemoteEntry> Sorted(
-        IReadOnlyList<XFtp.Abstractions.RemoteEntry> entries)
+    private static IEnumerable<RemoteEntry> Sorted(
+        IReadOnlyList<RemoteEntry> entries)
     {
-        var directories = new List<XFtp.Abstractions.RemoteEntry>();
-        var files = new List<XFtp.Abstractions.RemoteEntry>();
+        var directories = new List<RemoteEntry>();
+        var files = new List<RemoteEntry>();
         foreach (var entry in entries)
         {
-            if (entry.Kind == XFtp.Abstractions.EntryKind.Directory)
+            if (entry.Kind == EntryKind.Directory)
             {
                 directories.Add(entry);
             }
